@@ -1,4 +1,3 @@
-using TORBETOR.SDK.Kernel.Interfaces;
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Kernel.Utilities;
 using System;

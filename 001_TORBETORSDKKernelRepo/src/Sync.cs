@@ -24,6 +24,7 @@ using Newtonsoft.Json;
 using Sage.CloudID.OAuthClient;
 using Sage.CloudID.OAuthClient.WinForms;
 using Employee = TORBETOR.SDK.Kernel.Models.Employee;
+using User = TORBETOR.SDK.Kernel.Models.User;
 using Payslip = TORBETOR.SDK.Kernel.Models.Payslip;
 
 namespace TORBETOR.SDK.Kernel.Repo
@@ -578,11 +579,13 @@ namespace TORBETOR.SDK.Kernel.Repo
                           (company.SyncStatus == (int) SyncStatus.UpdateExpireDate && !company.TenantId.HasValue);
 
             // A company that already has a TenantId is provisioned again only for a user marked
-            // ModifiedByClient. Its status is set to AddUser in memory either way.
+            // ModifiedByClient, and only then is its status set to AddUser in memory, so that a
+            // pending expiry update still reaches its branch below.
             if (!success && company.TenantId.HasValue)
             {
                 success = user.SyncStatus == (int) SyncStatus.ModifiedByClient;
-                company.SyncStatus = (int)SyncStatus.AddUser;
+                if (success)
+                    company.SyncStatus = (int)SyncStatus.AddUser;
             }
 
             if (success)
@@ -1298,7 +1301,14 @@ namespace TORBETOR.SDK.Kernel.Repo
                         if (authType == AuthType.Cloud)
                         {
                             if (payload.BusinessAddressIds.Count > 0)
-                                company.Addresses.First().ExternalId = payload.BusinessAddressIds.First();
+                            {
+                                // The address is attached as changed, like the bridge and the
+                                // user above, so that its new id is stored.
+                                var address = company.Addresses.First();
+                                address.ExternalId = payload.BusinessAddressIds.First();
+                                db.CompanyAddresses.Attach(address);
+                                db.Entry(address).State = System.Data.Entity.EntityState.Modified;
+                            }
                             user.UserId = payload.UserId;
                         }
                     }

@@ -10,6 +10,7 @@ using TORBETOR.SDK.Kernel;
 using TORBETOR.SDK.Kernel.Repo;
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Com.Kernel.Utils;
+using LibUtility = TORBETOR.SDK.Kernel.LibUtility;
 
 namespace TORBETOR.SDK.Com.Kernel.Models
 {
@@ -301,7 +302,8 @@ namespace TORBETOR.SDK.Com.Kernel.Models
                 }
 
                 company.RetryCount = 0;
-                company.SyncStatus = (int)TORBETOR.SDK.Kernel.SyncStatus.Saved;
+                // A pending expiry update (UpdateExpiresDate) keeps its status, so the sync sends it.
+                company.SyncStatus = company.SyncStatus == (int)Sync.SyncStatus.UpdateExpireDate ? company.SyncStatus : (int)TORBETOR.SDK.Kernel.SyncStatus.Saved;
                 DateTime DTStamp;
                 DTStamp = TORBETOR.SDK.Kernel.Repo.Companies.SaveCompany(company);
 

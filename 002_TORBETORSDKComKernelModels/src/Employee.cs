@@ -9,6 +9,7 @@ using TORBETOR.SDK.Kernel;
 using TORBETOR.SDK.Kernel.Utilities;
 using TORBETOR.SDK.Com.Kernel.Models.Interfaces;
 using TORBETOR.SDK.Com.Kernel.Utils;
+using LibUtility = TORBETOR.SDK.Kernel.LibUtility;
 
 namespace TORBETOR.SDK.Com.Kernel.Models
 {

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using TORBETOR.SDK.Com.Kernel.Models;
 using TORBETOR.SDK.Kernel;
+using Repo = TORBETOR.SDK.Kernel.Repo;
 
 namespace TORBETOR.SDK.Com.Kernel.Models
 {

@@ -1,16 +1,7 @@
-using TORBETOR.SDK.Kernel.Crypto;
-using TORBETOR.SDK.Kernel.DatabaseContexts.MSSQLCrypto;
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Kernel.Models.DTO;
 using TORBETOR.SDK.Kernel.Models.DTO.CB;
-using TORBETOR.SDK.Kernel.Models.DTO.CRM;
 using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
-using TORBETOR.SDK.Kernel.Models.DTO.VL;
-using TORBETOR.SDK.Kernel.Repository;
-using TORBETOR.SDK.Kernel.Repository.CB;
-using TORBETOR.SDK.Kernel.Repository.CRM;
-using TORBETOR.SDK.Kernel.Repository.CRMCheckARK;
-using TORBETOR.SDK.Kernel.Utils;
 using Newtonsoft.Json;
 using NLog;
 using System;

@@ -3,36 +3,80 @@ using System.Runtime.InteropServices;
 
 namespace TORBETOR.SDK.Com.Kernel.Models.Interfaces
 {
-    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
-    [ComVisible(true)]
-    [Guid("06550D43-B7E1-442A-BE0D-90C60B4EA1A8")]
+    /// <summary>
+    /// Fixed GUID dual interface; DispIds are explicit and not in declaration order, so late-bound
+    /// clients depend on each number, not on position.
+    /// </summary>
+    [ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual), Guid("D9E357BD-EA22-4309-858A-AECAB362EFF8")]
     public interface IUser
     {
         [DispId(0)]
-        String Id { get; }
+        string Id { get;}
+
+        [DispId(8)]
+        string PayrollUserId { get; set; }
+
         [DispId(1)]
-        String PayrollUserId { get; set; }
+        string PayrollUserName { get; set; }
+
         [DispId(2)]
-        String PayrollUserName { get; set; }
-        [DispId(20)]
-        String PayrollUserPassword { get; set; }
-        [DispId(24)]
-        Boolean Active { get; set; }
+        string PayrollUserPassword { get; set; }
+
         [DispId(3)]
-        String Email { get; set; }
-        [DispId(22)]
-        String SageIdUUId { get; set; }
-        [DispId(23)]
-        Boolean Remove { get; set; }
+        bool Active { get; set; }
+
+        /// <summary>
+        /// Read-only array; callers add entries through AddRole rather than replacing the array.
+        /// </summary>
+        [DispId(4)]
+        UserRole[] Roles { get;}
+
+        [DispId(15)]
+        string Email { get; set; }
+
+        [DispId(16)]
+        string SageIdUUId { get; set; }
+
+        [DispId(12)]
+        bool Remove { get; set; }
+
+        /// <summary>
+        /// Returns a hash without changing the user, unlike SetPasswordHash.
+        /// </summary>
+        [DispId(5)]
+        string GetPasswordHash(string plainPassword);
+
+        [DispId(6)]
+        void SetPasswordHash(string plainPassword);
+
+        [DispId(7)]
+        UserRole AddRole();
+
+        [DispId(14)]
+        DateTime DTStamp { get;}
+
+        [DispId(9)]
+        User SearchForUserByPayrollUserId(string PayrollUserId);
+
+        [DispId(10)]
+        User SearchForUserByPayrollUserName(string PayrollUserName);
+
+        [DispId(11)]
+        void SetCompanyId(string companyId);
+
+        [DispId(13)]
+        void Save();
+
         [DispId(21)]
         Int32 SyncStatus { get; set; }
-        [DispId(25)]
-        Boolean SyncActive { get; set; }
-        [DispId(26)]
+
+        /// <summary>
+        /// New members take unused DispIds so existing numbers stay valid.
+        /// </summary>
+        [DispId(17)]
+        bool SyncActive { get; set; }
+
+        [DispId(18)]
         DateTime? ReviewDate { get; set; }
-        [DispId(4)]
-        UserRole[] Roles { get; }
-        [DispId(19)]
-        DateTime DTStamp { get; }
     }
 }
