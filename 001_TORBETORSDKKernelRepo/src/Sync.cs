@@ -499,7 +499,9 @@ namespace TORBETOR.SDK.Kernel.Repo
                     if (success)
                     {
                         result.Item1 = success;
-                        result.Item2 = db.Users.Where(x => x.Id == user.Id).FirstOrDefault();
+                        // Read untracked: the tracked copy still holds the tokens from before the
+                        // refresh that SignInUser stored.
+                        result.Item2 = db.Users.AsNoTracking().Where(x => x.Id == user.Id).FirstOrDefault();
                         return result;
                     }
                 }
@@ -1296,7 +1298,9 @@ namespace TORBETOR.SDK.Kernel.Repo
                         user = company.Users.Where(x => x.Id == user.Id).FirstOrDefault();
                         user.SyncStatus = (int)SyncStatus.UpToDate;
                         db.Users.Attach(user);
-                        db. Entry(user).State = System.Data.Entity.EntityState.Modified;
+                        // Only the status is written (and UserId below): this copy's tokens can be
+                        // older than those a sign-in stored during this run.
+                        db.Entry(user).Property(x => x.SyncStatus).IsModified = true;
 
                         if (authType == AuthType.Cloud)
                         {

@@ -39,7 +39,7 @@ namespace VistaDB.Provider
         /// busy timeout makes a writer wait for another instead of failing, and foreign keys are
         /// enforced so cascades work.
         /// </summary>
-        internal static SQLiteConnectionStringBuilder ToSQLite(string connectionString)
+        private static SQLiteConnectionStringBuilder ToSQLite(string connectionString)
         {
             return new SQLiteConnectionStringBuilder(connectionString)
             {

@@ -30,10 +30,5 @@ namespace VistaDB.Provider
         {
             return new SQLiteParameter();
         }
-
-        public override DbConnectionStringBuilder CreateConnectionStringBuilder()
-        {
-            return new DbConnectionStringBuilder();
-        }
     }
 }

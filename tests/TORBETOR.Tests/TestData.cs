@@ -97,7 +97,7 @@ namespace TORBETOR.Tests
             return employee;
         }
 
-        /// <summary>A payslip of the employee with one line of every kind, not yet saved.</summary>
+        /// <summary>A payslip of the employee with one line of every kind, marked for sync, not yet saved.</summary>
         protected static Payslip NewPayslip(Employee employee, string reference, int periodNumber = 11, int payFrequency = 3)
         {
             var payslip = employee.AddPayslip();
@@ -106,6 +106,7 @@ namespace TORBETOR.Tests
             p.PeriodNumber = periodNumber;
             p.PayFrequency = payFrequency;
             p.PaymentMethod = 3;
+            p.SyncStatus = (int)TORBETOR.SDK.Kernel.SyncStatus.Saved;
             p.PayPeriodFrom = new DateTime(2026, 11, 1);
             p.PayPeriodTo = new DateTime(2026, 11, 30);
             p.TotalGross = 25000;

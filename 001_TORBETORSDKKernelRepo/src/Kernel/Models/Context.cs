@@ -1,3 +1,5 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 using System.Linq;
 using TORBETOR.Common.DbConnectionProvider;
@@ -38,6 +40,17 @@ namespace TORBETOR.SDK.Kernel.Models
         public DbSet<PayslipCompanyContribution> PayslipCompanyContributions { get; set; }
         public DbSet<PayslipAnnualLeave> PayslipAnnualLeaves { get; set; }
         public DbSet<Setting> Settings { get; set; }
+
+        /// <summary>
+        /// The records that the caller does not name (addresses, users, roles, bridges, lines) get
+        /// their Guid keys from the database; companies, employees and payslips keep the caller's.
+        /// </summary>
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Properties<Guid>()
+                .Where(p => p.Name == "Id" && !Attribute.IsDefined(p, typeof(DatabaseGeneratedAttribute)))
+                .Configure(c => c.HasDatabaseGeneratedOption(DatabaseGeneratedOption.Identity));
+        }
 
         /// <summary>
         /// Stops tracking everything this context holds, so detached copies can be attached again.
