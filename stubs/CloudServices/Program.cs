@@ -217,10 +217,8 @@ app.MapPut("/erm/v3/tenant/{tenantId}/employees/{employeeId}", async (HttpReques
     if (await ReadJson(req) is not JsonObject body) return BadBody();
     lock (gate)
     {
-        var tenant = FindTenant(tenantId);
-        if (tenant == null) return NotFound("tenant", tenantId);
-        var emp = tenant.Employees.FirstOrDefault(e => e.Id.ToString() == Norm(employeeId));
-        if (emp == null) return NotFound("employee", employeeId);
+        var (emp, missing) = FindEmployee(tenantId, employeeId);
+        if (emp == null) return missing!;
         emp.Body = body;
         return Results.NoContent();
     }
@@ -233,10 +231,8 @@ app.MapPost("/documents/v1/za/tenant/{tenantId}/employees/{employeeId}/ev-payrol
     if (await ReadJson(req) is not JsonObject body) return BadBody();
     lock (gate)
     {
-        var tenant = FindTenant(tenantId);
-        if (tenant == null) return NotFound("tenant", tenantId);
-        var emp = tenant.Employees.FirstOrDefault(e => e.Id.ToString() == Norm(employeeId));
-        if (emp == null) return NotFound("employee", employeeId);
+        var (emp, missing) = FindEmployee(tenantId, employeeId);
+        if (emp == null) return missing!;
         var sentId = Str(G(body, "Id"));
         if (!string.IsNullOrEmpty(sentId) && emp.Payslips.Any(s => Eq(s.PayslipId, sentId)))
             return Results.Json(new { error = "conflict", detail = $"employee already holds payslip {sentId}" }, statusCode: 409);
@@ -251,10 +247,8 @@ app.MapPut("/documents/v1/za/tenant/{tenantId}/employees/{employeeId}/ev-payroll
     if (await ReadJson(req) is not JsonObject body) return BadBody();
     lock (gate)
     {
-        var tenant = FindTenant(tenantId);
-        if (tenant == null) return NotFound("tenant", tenantId);
-        var emp = tenant.Employees.FirstOrDefault(e => e.Id.ToString() == Norm(employeeId));
-        if (emp == null) return NotFound("employee", employeeId);
+        var (emp, missing) = FindEmployee(tenantId, employeeId);
+        if (emp == null) return missing!;
         var slip = emp.Payslips.FirstOrDefault(s => s.Id.ToString() == Norm(payrollId));
         if (slip == null) return NotFound("payslip", payrollId);
         slip.Body = body;
@@ -367,6 +361,13 @@ IResult PutLicences(string accountId, string subscriptionId, JsonNode body)
 Account? FindAccount(string id) => store.Accounts.FirstOrDefault(a => a.Id.ToString() == Norm(id));
 Business? FindBusiness(string id) => store.Businesses.FirstOrDefault(b => b.Id.ToString() == Norm(id));
 Tenant? FindTenant(string id) => store.Tenants.FirstOrDefault(t => t.Id.ToString() == Norm(id));
+(Employee? Emp, IResult? Missing) FindEmployee(string tenantId, string employeeId)
+{
+    var tenant = FindTenant(tenantId);
+    if (tenant == null) return (null, NotFound("tenant", tenantId));
+    var emp = tenant.Employees.FirstOrDefault(e => e.Id.ToString() == Norm(employeeId));
+    return emp == null ? (null, NotFound("employee", employeeId)) : (emp, null);
+}
 
 // ---- small helpers ---------------------------------------------------------------------------------------
 
