@@ -35,16 +35,17 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <param name="company">Company to update or create in the service</param>
         public static DateTime SaveCompany(Company company)
         {
-            Context db = new Context();
+            using (Context db = new Context())
+            {
+                // One timestamp is shared by the company, its bridges, addresses and users, and is
+                // returned to the caller.
+                DateTime dtStamp = DateTime.Now;
 
-            // One timestamp is shared by the company, its bridges, addresses and users, and is
-            // returned to the caller.
-            DateTime dtStamp = DateTime.Now;
+                UpdateCompanyEntity(db, company, dtStamp);
 
-            UpdateCompanyEntity(db, company, dtStamp);
-
-            SaveDbChanges(db);
-            return dtStamp;
+                SaveDbChanges(db);
+                return dtStamp;
+            }
         }
 
         /// <summary>
@@ -90,7 +91,10 @@ namespace TORBETOR.SDK.Kernel.Repo
         public static Company GetCompany(Guid CompanyId)
         {
             // Uses a new context for each call.
-            return GetCompany(new Context(), CompanyId);
+            using (Context db = new Context())
+            {
+                return GetCompany(db, CompanyId);
+            }
         }
 
         /// <summary>
@@ -123,16 +127,18 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns></returns>
         public static Company GetCompanyByIdentifier(string companyIdentifier)
         {
-            Context db = new Context();
-            // Returns null when no identifier matches; otherwise the company is reloaded by Id in
-            // a fresh context.
-            Guid companyId = db.Companies.Where(x => x.CompanyIdentifier.Equals(companyIdentifier))
-                .Select(x => x.Id).FirstOrDefault();
-            if (companyId == Guid.Empty)
+            using (Context db = new Context())
             {
-                return null;
+                // Returns null when no identifier matches; otherwise the company is reloaded by Id in
+                // the same context.
+                Guid companyId = db.Companies.Where(x => x.CompanyIdentifier.Equals(companyIdentifier))
+                    .Select(x => x.Id).FirstOrDefault();
+                if (companyId == Guid.Empty)
+                {
+                    return null;
+                }
+                return GetCompany(db, companyId);
             }
-            return GetCompany(companyId);
         }
 
         /// <summary>
@@ -142,10 +148,11 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>The list of companies to find</returns>
         public static List<Company> GetCompanies(bool active)
         {
-            Context db = new Context();
-
-            // Companies with no TenantId are never returned, whatever their Active flag.
-            return db.Companies.Where(x => x.Active == active && x.TenantId != null).ToList();
+            using (Context db = new Context())
+            {
+                // Companies with no TenantId are never returned, whatever their Active flag.
+                return db.Companies.Where(x => x.Active == active && x.TenantId != null).ToList();
+            }
         }
 
         /// <summary>
@@ -155,16 +162,18 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>the company to save or remove</returns>
         public static Company DeleteLinkedInfo(Company company)
         {
-            Context dataContext = new Context();
-            // Attach tracks the company and its reachable children so that RemoveRange can delete
-            // the addresses. Bridges and users are left in place.
-            dataContext.Companies.Attach(company);
-            if (company.Addresses != null)
+            using (Context dataContext = new Context())
             {
-                dataContext.CompanyAddresses.RemoveRange(company.Addresses);
+                // Attach tracks the company and its reachable children so that RemoveRange can delete
+                // the addresses. Bridges and users are left in place.
+                dataContext.Companies.Attach(company);
+                if (company.Addresses != null)
+                {
+                    dataContext.CompanyAddresses.RemoveRange(company.Addresses);
+                }
+                dataContext.SaveChanges();
+                return company;
             }
-            dataContext.SaveChanges();
-            return company;
         }
 
         /// <summary>

@@ -35,15 +35,16 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <param name="employee"></param>
         public static DateTime SaveEmployee(Employee employee)
         {
-            Context db = new Context();
+            using (Context db = new Context())
+            {
+                // One timestamp is taken before saving and written to the employee and every child
+                // row, then returned, so a caller can find every row this call wrote.
+                DateTime dtStamp = DateTime.Now;
+                UpdateEmployeeEntity(db, employee, dtStamp);
 
-            // One timestamp is taken before saving and written to the employee and every child
-            // row, then returned, so a caller can find every row this call wrote.
-            DateTime dtStamp = DateTime.Now;
-            UpdateEmployeeEntity(db, employee, dtStamp);
-
-            SaveDbChanges(db);
-            return dtStamp;
+                SaveDbChanges(db);
+                return dtStamp;
+            }
         }
 
         /// <summary>
@@ -89,13 +90,15 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>Associated employee with lookup values</returns>
         public static Employee GetEmployee(Guid employeeId)
         {
-            Context db = new Context();
-            // Returns null when no row matches. The graph is not tracked, so changes to it are
-            // only persisted by passing it back through SaveEmployee or UpdateEmployeeEntity.
-            return db.Employees.Where(x => x.Id == employeeId)
-                .Include(e => e.Addresses)
-                .Include(e => e.PhoneNumbers)
-                .Include(e => e.EmailAddresses).AsNoTracking().FirstOrDefault();
+            using (Context db = new Context())
+            {
+                // Returns null when no row matches. The graph is not tracked, so changes to it are
+                // only persisted by passing it back through SaveEmployee or UpdateEmployeeEntity.
+                return db.Employees.Where(x => x.Id == employeeId)
+                    .Include(e => e.Addresses)
+                    .Include(e => e.PhoneNumbers)
+                    .Include(e => e.EmailAddresses).AsNoTracking().FirstOrDefault();
+            }
         }
         /// <summary>
         /// Retrieve an employee by employee code and the company ID
@@ -105,23 +108,25 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>An employee entity</returns>
         public static Employee GetEmployeeByCode(string employeeCode, Guid companyId)
         {
-            Context db = new Context();
-
-            // FirstOrDefault on a Guid gives Guid.Empty when no company row matches, so an unknown
-            // company returns null before employees are searched.
-            Guid compId = db.Companies.Where(x => x.Id == companyId).Select(x => x.Id).FirstOrDefault();
-            if (compId == Guid.Empty)
+            Guid employeeId;
+            using (Context db = new Context())
             {
-                return null;
-            }
+                // FirstOrDefault on a Guid gives Guid.Empty when no company row matches, so an unknown
+                // company returns null before employees are searched.
+                Guid compId = db.Companies.Where(x => x.Id == companyId).Select(x => x.Id).FirstOrDefault();
+                if (compId == Guid.Empty)
+                {
+                    return null;
+                }
 
-            // Only employees without an EmployeeIdentifier match by code; those that have one are
-            // found through GetEmployeeByIdentifier. With no ordering, if several rows match,
-            // whichever the database returns first is used.
-            Guid employeeId = db.Employees.Where(x => x.EmployeeCode.Equals(employeeCode) && string.IsNullOrEmpty(x.EmployeeIdentifier) && x.CompanyId == compId).Select(x => x.Id).FirstOrDefault();
-            if (employeeId == Guid.Empty)
-            {
-                return null;
+                // Only employees without an EmployeeIdentifier match by code; those that have one are
+                // found through GetEmployeeByIdentifier. With no ordering, if several rows match,
+                // whichever the database returns first is used.
+                employeeId = db.Employees.Where(x => x.EmployeeCode.Equals(employeeCode) && string.IsNullOrEmpty(x.EmployeeIdentifier) && x.CompanyId == compId).Select(x => x.Id).FirstOrDefault();
+                if (employeeId == Guid.Empty)
+                {
+                    return null;
+                }
             }
 
             return GetEmployee(employeeId);
@@ -135,18 +140,20 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>an Employee entity</returns>
         public static Employee GetEmployeeByIdentifier(string employeeIdentifier, Guid companyId)
         {
-            Context db = new Context();
-
-            Guid compId = db.Companies.Where(x => x.Id == companyId).Select(x => x.Id).FirstOrDefault();
-            if (compId == Guid.Empty)
+            Guid employeeId;
+            using (Context db = new Context())
             {
-                return null;
-            }
+                Guid compId = db.Companies.Where(x => x.Id == companyId).Select(x => x.Id).FirstOrDefault();
+                if (compId == Guid.Empty)
+                {
+                    return null;
+                }
 
-            Guid employeeId = db.Employees.Where(x => x.EmployeeIdentifier == employeeIdentifier && x.CompanyId == compId).Select(x => x.Id).FirstOrDefault();
-            if (employeeId == Guid.Empty)
-            {
-                return null;
+                employeeId = db.Employees.Where(x => x.EmployeeIdentifier == employeeIdentifier && x.CompanyId == compId).Select(x => x.Id).FirstOrDefault();
+                if (employeeId == Guid.Empty)
+                {
+                    return null;
+                }
             }
 
             return GetEmployee(employeeId);
@@ -161,27 +168,29 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <returns>The employee with the linked information removed</returns>
         public static Employee DeleteLinkedInfo(Employee employee)
         {
-            Context dataContext = new Context();
-            // Attach brings the detached employee and its reachable children into this context,
-            // unchanged. RemoveRange can only mark entities this context tracks as deleted. The
-            // employee row itself is not deleted.
-            dataContext.Employees.Attach(employee);
-            // A null collection is skipped. Only children present in the collections are deleted,
-            // so rows in the database that were not loaded remain.
-            if (employee.Addresses != null)
+            using (Context dataContext = new Context())
             {
-                dataContext.EmployeeAddresses.RemoveRange(employee.Addresses);
+                // Attach brings the detached employee and its reachable children into this context,
+                // unchanged. RemoveRange can only mark entities this context tracks as deleted. The
+                // employee row itself is not deleted.
+                dataContext.Employees.Attach(employee);
+                // A null collection is skipped. Only children present in the collections are deleted,
+                // so rows in the database that were not loaded remain.
+                if (employee.Addresses != null)
+                {
+                    dataContext.EmployeeAddresses.RemoveRange(employee.Addresses);
+                }
+                if (employee.EmailAddresses != null)
+                {
+                    dataContext.EmployeeEmailAddresses.RemoveRange(employee.EmailAddresses);
+                }
+                if (employee.PhoneNumbers != null)
+                {
+                    dataContext.EmployeePhoneNumbers.RemoveRange(employee.PhoneNumbers);
+                }
+                dataContext.SaveChanges();
+                return employee;
             }
-            if (employee.EmailAddresses != null)
-            {
-                dataContext.EmployeeEmailAddresses.RemoveRange(employee.EmailAddresses);
-            }
-            if (employee.PhoneNumbers != null)
-            {
-                dataContext.EmployeePhoneNumbers.RemoveRange(employee.PhoneNumbers);
-            }
-            dataContext.SaveChanges();
-            return employee;
         }
 
         /// <summary>
@@ -212,32 +221,33 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// <param name="batchSize">The amount of records to update, do not submit more than 1,000</param>
         public static void UpdateEmployeeTORBETOROptIn(Guid companyId, bool torbeTorOptIn, int batchSize)
         {
-            Context ctx = new Context();
-
-            // Table and column names come from the EF mapping, so the SQL follows renames in the
-            // model.
-            string cId = EntityHelper.GetDBTableNameColumnName<Employee>(nameof(Employee.CompanyId));
-            string optInName = EntityHelper.GetDBTableNameColumnName<Employee>(nameof(Employee.TORBETOROptIn));
-            // TOP limits each statement to batchSize rows. The "<> @p0" filter skips rows that
-            // already hold the value, so each pass reaches new rows and the loop ends once none
-            // are left. Under SQL comparison rules a NULL column never satisfies "<>", so NULL
-            // rows stay unchanged. A batchSize of 0 runs one statement that changes nothing.
-            string sqlUpdateOptIn = string.Format("UPDATE TOP ({0}) {1} SET {2} = @p0 WHERE {3} = @p1 AND {4} <> @p0",
-                batchSize, 
-                EntityHelper.GetDBTableName<Employee>(), 
-                optInName, 
-                cId,
-                optInName);
-
-            int rowsAffected;
-            do
+            using (Context ctx = new Context())
             {
-                // Parameters bind by position: @p0 is the opt-in value and @p1 is the company Id.
-                // Each call is its own command, so if a later batch fails, the earlier batches
-                // stay applied.
-                rowsAffected = ctx.Database.ExecuteSqlCommand(sqlUpdateOptIn, torbeTorOptIn, companyId);
+                // Table and column names come from the EF mapping, so the SQL follows renames in the
+                // model.
+                string cId = EntityHelper.GetDBTableNameColumnName<Employee>(nameof(Employee.CompanyId));
+                string optInName = EntityHelper.GetDBTableNameColumnName<Employee>(nameof(Employee.TORBETOROptIn));
+                // TOP limits each statement to batchSize rows. The "<> @p0" filter skips rows that
+                // already hold the value, so each pass reaches new rows and the loop ends once none
+                // are left. Under SQL comparison rules a NULL column never satisfies "<>", so NULL
+                // rows stay unchanged. A batchSize of 0 runs one statement that changes nothing.
+                string sqlUpdateOptIn = string.Format("UPDATE TOP ({0}) {1} SET {2} = @p0 WHERE {3} = @p1 AND {4} <> @p0",
+                    batchSize, 
+                    EntityHelper.GetDBTableName<Employee>(), 
+                    optInName, 
+                    cId,
+                    optInName);
+
+                int rowsAffected;
+                do
+                {
+                    // Parameters bind by position: @p0 is the opt-in value and @p1 is the company Id.
+                    // Each call is its own command, so if a later batch fails, the earlier batches
+                    // stay applied.
+                    rowsAffected = ctx.Database.ExecuteSqlCommand(sqlUpdateOptIn, torbeTorOptIn, companyId);
+                }
+                while (rowsAffected > 0);
             }
-            while (rowsAffected > 0);
         }
     }
 }

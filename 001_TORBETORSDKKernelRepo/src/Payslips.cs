@@ -45,14 +45,16 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// </summary>
         public static DateTime SavePayslip(Payslip payslip)
         {
-            Context db = new Context();
-            DateTime dt = DateTime.Now;
+            using (Context db = new Context())
+            {
+                DateTime dt = DateTime.Now;
 
-            UpdatePayslipEntity(db, payslip, dt);
+                UpdatePayslipEntity(db, payslip, dt);
 
-            SaveDbChanges(db);
+                SaveDbChanges(db);
 
-            return dt;
+                return dt;
+            }
         }
 
         public static void UpdatePayslipEntity(Context db, Payslip payslip, DateTime dt)
@@ -108,7 +110,10 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public static Payslip GetPayslip(Guid payslipId)
         {
-            return GetPayslip(new Context(), payslipId);
+            using (Context db = new Context())
+            {
+                return GetPayslip(db, payslipId);
+            }
         }
 
         /// <summary>
@@ -126,6 +131,11 @@ namespace TORBETOR.SDK.Kernel.Repo
                         .Include(e => e.PayslipDeductions)
                         .Include(e => e.PayslipPayments)
                         .FirstOrDefault();
+
+            if (pay == null)
+            {
+                return null;
+            }
 
             db.PayslipAnnualLeaves.RemoveRange(pay.PayslipAnnualLeaves);
             db.PayslipBenefits.RemoveRange(pay.PayslipBenefits);
@@ -200,6 +210,10 @@ namespace TORBETOR.SDK.Kernel.Repo
                 )";
 
             Company comp = db.Companies.Where(x => x.CompanyIdentifier.Equals(companyIdentifier)).FirstOrDefault();
+            if (comp == null)
+            {
+                return;
+            }
 
             int itemDeleted = 0;
 
@@ -217,12 +231,14 @@ namespace TORBETOR.SDK.Kernel.Repo
 
             string colPayEmpId = EntityHelper.GetDBTableNameColumnName<Payslip>(nameof(Payslip.EmployeeId));
             string colEmpCompId = EntityHelper.GetDBTableNameColumnName<Employee>(nameof(Employee.CompanyId));
+            string colPayDTStamp = EntityHelper.GetDBTableNameColumnName<Payslip>(nameof(Payslip.DTStamp));
+            DateTime dt = DateTime.Now.AddDays(-1 * days);
 
             string sql = $@"DELETE FROM {tblPay} WHERE Id IN
                 (
                     SELECT TOP ({batchSize}) p.Id FROM {tblPay} p
                     LEFT JOIN {tblEmp} e on e.Id = p.{colPayEmpId}
-                    WHERE e.{colEmpCompId} = @p0
+                    WHERE e.{colEmpCompId} = @p0 AND p.{colPayDTStamp} <= @p1
                 )";
 
             int itemDeleted = 0;
@@ -230,7 +246,7 @@ namespace TORBETOR.SDK.Kernel.Repo
             do
             {
                 if (cancellationToken.IsCancellationRequested)  return; //Stop everything
-                itemDeleted = db.Database.ExecuteSqlCommand(sql, companyid);
+                itemDeleted = db.Database.ExecuteSqlCommand(sql, companyid, dt);
 
             } while (itemDeleted > 0);
 
@@ -261,18 +277,20 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// </summary>
         public static Payslip GetPayslipByReference(string reference)
         {
-            Context db = new Context();
-            Guid payslipId = db.Payslips
-                               .Where(x => x.Ref.Equals(reference))
-                               .Select(x => x.Id)
-                               .FirstOrDefault();
-
-            if (payslipId == Guid.Empty)
+            using (Context db = new Context())
             {
-                return null;
-            }
+                Guid payslipId = db.Payslips
+                                   .Where(x => x.Ref.Equals(reference))
+                                   .Select(x => x.Id)
+                                   .FirstOrDefault();
 
-            return GetPayslip(db, payslipId);
+                if (payslipId == Guid.Empty)
+                {
+                    return null;
+                }
+
+                return GetPayslip(db, payslipId);
+            }
         }
 
         /// <summary>

@@ -84,28 +84,30 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public async Task SyncChanges(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var db = new Context();
+            using (var db = new Context())
+            {
+                // Each company is synced in its own context built from this connection string,
+                // read before the connection is first opened.
+                var conStr = db.Database.Connection.ConnectionString;
+                Companies.DeleteOldCompanies(db, 60, 5, default(CancellationToken));
 
-            // Each company is synced in its own context built from this connection string.
-            var conStr = new Context().Database.Connection.ConnectionString;
-            Companies.DeleteOldCompanies(db, 60, 5, default(CancellationToken));
+                var registeredCompanies = db.Companies
+                    .Include(c => c.Addresses)
+                    .Include(c => c.ConnectedBridges)
+                    .Include(c => c.Users)
+                    .Where(x => x.Active)
+                    .AsNoTracking()
+                    .ToList();
 
-            var registeredCompanies = db.Companies
-                .Include(c => c.Addresses)
-                .Include(c => c.ConnectedBridges)
-                .Include(c => c.Users)
-                .Where(x => x.Active)
-                .AsNoTracking()
-                .ToList();
+                // At least one settings row must exist.
+                var setting = db.Settings.AsNoTracking().First();
 
-            // At least one settings row must exist.
-            var setting = db.Settings.AsNoTracking().First();
-
-            Payslips.DeleteOldPayslips(db, Globals.CurrentSettings.PSDeleteDays, 3000, cancellationToken);
+                Payslips.DeleteOldPayslips(db, Globals.CurrentSettings.PSDeleteDays, 3000, cancellationToken);
 
 
-            foreach (var company in registeredCompanies)
-                await SyncCompanyChanges(conStr, company, setting, cancellationToken);
+                foreach (var company in registeredCompanies)
+                    await SyncCompanyChanges(conStr, company, setting, cancellationToken);
+            }
         }
 
         public async Task SyncCompanyChanges(string connectionString, Company company, TORBETOR.SDK.Kernel.Models.Setting setting, CancellationToken cancellationToken = default(CancellationToken))
@@ -254,7 +256,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                 var success = true;
                 // Company data is sent when the company is not UpToDate or the acting user was
                 // changed locally.
-                if (company.SyncStatus != (int) SyncStatus.UpToDate || user.SyncStatus == (int) SyncStatus.ModifiedByClient)
+                if (company.SyncStatus != (int) SyncStatus.UpToDate || user?.SyncStatus == (int) SyncStatus.ModifiedByClient)
                 {
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Syncing company data for company {companyId}. Company SyncStatus: {company.SyncStatus}, User SyncStatus: {user?.SyncStatus}");
                     success = await SyncCompanyChanges(db, accService, company, user, authType);
@@ -315,12 +317,6 @@ namespace TORBETOR.SDK.Kernel.Repo
                             db.DetachAllEntities();
                             await UpdateTORBETORFeature(db, accService, company);
                             Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: TORBETOR feature updated for company {companyId}. TORBETOROptIn: {company.TORBETOROptIn}");
-                            // A company that is not opted in gets no employee or payslip sync.
-                            if (!company.TORBETOROptIn)
-                            {
-                                Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: TORBETOR opt-in is false for company {companyId}. Aborting sync.");
-                                return;
-                            }
                         }
                         else
                         {
@@ -330,6 +326,14 @@ namespace TORBETOR.SDK.Kernel.Repo
                     else
                     {
                         Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Provision rate limited for company {companyId}");
+                    }
+
+                    // A company that is not opted in gets no employee or payslip sync, whether or
+                    // not its feature update was sent on this run.
+                    if (!company.TORBETOROptIn)
+                    {
+                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: TORBETOR opt-in is false for company {companyId}. Aborting sync.");
+                        return;
                     }
 
 
@@ -371,10 +375,10 @@ namespace TORBETOR.SDK.Kernel.Repo
                             success = await SyncEmployeeChanges(db, empService, company.TenantId.Value, emp, source, cancellationToken);
                             // These pauses space out the API calls, 300 ms per employee and one
                             // second per batch.
-                            Task.Delay(300).Wait();
+                            await Task.Delay(300);
                         }
 
-                        Task.Delay(1000).Wait();
+                        await Task.Delay(1000);
 
                     } while (EmpRecords > 0);
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployees: Completed employee sync for company {companyId}. Total employees processed: {EmpTotalEecords}");
@@ -422,10 +426,10 @@ namespace TORBETOR.SDK.Kernel.Repo
                             await SyncPayslip(db, payService, company, emp, payslip, cancellationToken);
                             // Payslips are sent 500 ms apart, with one second between employee
                             // batches.
-                            Task.Delay(500).Wait();
+                            await Task.Delay(500);
                         }
 
-                        Task.Delay(1000).Wait();
+                        await Task.Delay(1000);
 
                     } while (records > 0);
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Completed payslip sync for company {companyId}. Total payslips processed across {totalEecords} employees");
@@ -445,72 +449,76 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public async Task<(bool, string)> M2MSignIn(Setting setting, string ClientSecret)
         {
-            var db = new Context();
-            // A cached machine token is reused while its expiry, stored in local time, is still
-            // ahead.
-            if (setting.M2MTokenExpiry > DateTime.Now)
-                return (true, setting.M2MAccessToken);
-
-            var accService = new AccountService(string.Empty);
-
-            var request = new AuthRequest
+            using (var db = new Context())
             {
-                audience = setting.Audience,
-                client_id = setting.CloudClientID,
-                grant_type = "client_credentials",
-                client_secret = ClientSecret
-            };
+                // A cached machine token is reused while its expiry, stored in local time, is still
+                // ahead.
+                if (setting.M2MTokenExpiry > DateTime.Now)
+                    return (true, setting.M2MAccessToken);
 
-            var authResult = await accService.GetM2MToken(request);
-            if (authResult.Success)
-            {
-                var accessToken = authResult.Payload.access_token;
-                setting.M2MAccessToken = accessToken;
-                // The expiry is now plus expires_in seconds. For example, 3600 gives one hour from
-                // now.
-                setting.M2MTokenExpiry = DateTime.Now.AddSeconds(authResult.Payload.expires_in);
-                db.Settings.AddOrUpdate(setting);
-                db.SaveChanges();
-                return (true, accessToken);
+                var accService = new AccountService(string.Empty);
+
+                var request = new AuthRequest
+                {
+                    audience = setting.Audience,
+                    client_id = setting.CloudClientID,
+                    grant_type = "client_credentials",
+                    client_secret = ClientSecret
+                };
+
+                var authResult = await accService.GetM2MToken(request);
+                if (authResult.Success)
+                {
+                    var accessToken = authResult.Payload.access_token;
+                    setting.M2MAccessToken = accessToken;
+                    // The expiry is now plus expires_in seconds. For example, 3600 gives one hour from
+                    // now.
+                    setting.M2MTokenExpiry = DateTime.Now.AddSeconds(authResult.Payload.expires_in);
+                    db.Settings.AddOrUpdate(setting);
+                    db.SaveChanges();
+                    return (true, accessToken);
+                }
+
+                return (false, null);
             }
-
-            return (false, null);
         }
 
         public async Task<(bool, User)> SignInRegisterUser(Guid companyId)
         {
             var result = (false, (User) null);
             var success = false;
-            var db = new Context();
-            var localusers = GetLocalUserSageID();
-            // Only users whose SageIdUUId is a registry subkey for the current Windows user are
-            // tried. The latest TokenExpiry comes first.
-            var users = db.Users
-                .Where(x => x.CompanyId == companyId && x.SyncActive && localusers.Contains(x.SageIdUUId) && x.Active && !x.Remove)
-                .OrderByDescending(x => x.TokenExpiry).ToList();
-
-            foreach (var user in users)
+            using (var db = new Context())
             {
-                // Users without both stored tokens are skipped, so one of them is never prompted
-                // to sign in here.
-                if (user.SageIdAccessTokenReg != null && user.SageIdRefreshTokenReg != null)
+                var localusers = GetLocalUserSageID();
+                // Only users whose SageIdUUId is a registry subkey for the current Windows user are
+                // tried. The latest TokenExpiry comes first.
+                var users = db.Users
+                    .Where(x => x.CompanyId == companyId && x.SyncActive && localusers.Contains(x.SageIdUUId) && x.Active && !x.Remove)
+                    .OrderByDescending(x => x.TokenExpiry).ToList();
+
+                foreach (var user in users)
                 {
-                    success = await SignInUser(user.Id);
-                    if (success)
+                    // Users without both stored tokens are skipped, so one of them is never prompted
+                    // to sign in here.
+                    if (user.SageIdAccessTokenReg != null && user.SageIdRefreshTokenReg != null)
                     {
-                        result.Item1 = success;
-                        // Read untracked: the tracked copy still holds the tokens from before the
-                        // refresh that SignInUser stored.
-                        result.Item2 = db.Users.AsNoTracking().Where(x => x.Id == user.Id).FirstOrDefault();
-                        return result;
+                        success = await SignInUser(user.Id);
+                        if (success)
+                        {
+                            result.Item1 = success;
+                            // Read untracked: the tracked copy still holds the tokens from before the
+                            // refresh that SignInUser stored.
+                            result.Item2 = db.Users.AsNoTracking().Where(x => x.Id == user.Id).FirstOrDefault();
+                            return result;
+                        }
                     }
                 }
+
+                result.Item1 = false;
+                result.Item2 = null;
+
+                return result;
             }
-
-            result.Item1 = false;
-            result.Item2 = null;
-
-            return result;
         }
 
         internal async Task<List<Employee>> GetCompanyEmployees(Context db, Guid companyId, int maxEmpRecords)
@@ -585,7 +593,7 @@ namespace TORBETOR.SDK.Kernel.Repo
             // pending expiry update still reaches its branch below.
             if (!success && company.TenantId.HasValue)
             {
-                success = user.SyncStatus == (int) SyncStatus.ModifiedByClient;
+                success = user?.SyncStatus == (int) SyncStatus.ModifiedByClient;
                 if (success)
                     company.SyncStatus = (int)SyncStatus.AddUser;
             }
@@ -705,6 +713,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                 Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployeeChanges: Employee {employee.Id} has invalid name fields. Marking TORBETOROptIn as false. Name: '{employee.Name}', LastNames: '{employee.LastNames}', FirstNames: '{employee.FirstNames}'");
                 employee.TORBETOROptIn = false;
                 db.Employees.Attach(employee);
+                db.Entry(employee).State = System.Data.Entity.EntityState.Modified;
                 try
                 {
                     db.SaveChanges();
@@ -1019,64 +1028,67 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public async Task<bool> SignInUser(Guid userId)
         {
-            var db = new Context();
-            var user = db.Users.Where(x => x.Id == userId).FirstOrDefault();
-            if (!string.IsNullOrEmpty(user.SageIdAccessTokenReg))
+            using (var db = new Context())
             {
-                // Refresh runs only when TokenExpiry is null or earlier than two hours before now.
-                // Otherwise the stored token is accepted as it is.
-                var checkExpiry = DateTime.Now.AddHours(-2);
-                if (user.TokenExpiry < checkExpiry || user.TokenExpiry == null)
+                var user = db.Users.Where(x => x.Id == userId).FirstOrDefault();
+                if (!string.IsNullOrEmpty(user.SageIdAccessTokenReg))
                 {
-                    try
+                    // Refresh runs only when TokenExpiry is null or already past. Otherwise the stored
+                    // token is accepted as it is.
+                    var checkExpiry = DateTime.Now;
+                    if (user.TokenExpiry < checkExpiry || user.TokenExpiry == null)
                     {
-                        var loginTask = await client.RefreshTokenAsync(user.SageIdRefreshTokenReg);
-                        // A refresh error or exception falls back to the interactive sign-in.
-                        if (loginTask.IsError)
-                            return await ClientSignIn(user);
-
-                        user.SageIdRefreshTokenReg = loginTask.RefreshToken;
-                        user.SageIdAccessTokenReg = loginTask.AccessToken;
-                        user.SageIdRefreshToken = null;
-                        user.SageIdAccessToken = null;
-                        user.TokenExpiry = loginTask.AccessTokenExpiration.UtcDateTime;
-                        user.UpdateDTS(DateTime.Now);
-
-                        // Every other row for the same SageIdUUId receives the tokens just issued,
-                        // so companies sharing one identity all use the same pair.
-                        var allUsers = db.Users
-                            .Where(x => !x.Id.Equals(user.Id) && x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
-                        foreach (var u in allUsers)
+                        try
                         {
-                            u.SageIdAccessTokenReg = user.SageIdAccessTokenReg;
-                            u.SageIdRefreshTokenReg = user.SageIdRefreshTokenReg;
-                            u.SageIdRefreshToken = null;
-                            u.SageIdAccessToken = null;
-                            u.TokenExpiry = user.TokenExpiry;
-                            u.UpdateDTS(DateTime.Now);
-                            db.Users.AddOrUpdate(u);
-                        }
+                            var loginTask = await client.RefreshTokenAsync(user.SageIdRefreshTokenReg);
+                            // A refresh error or exception falls back to the interactive sign-in.
+                            if (loginTask.IsError)
+                                return await ClientSignIn(user);
 
-                        db.Users.AddOrUpdate(user);
-                        db.SaveChanges();
-                        return true;
+                            user.SageIdRefreshTokenReg = loginTask.RefreshToken;
+                            user.SageIdAccessTokenReg = loginTask.AccessToken;
+                            user.SageIdRefreshToken = null;
+                            user.SageIdAccessToken = null;
+                            user.TokenExpiry = loginTask.AccessTokenExpiration.LocalDateTime;
+                            user.UpdateDTS(DateTime.Now);
+
+                            // Every other row for the same SageIdUUId receives the tokens just issued,
+                            // so companies sharing one identity all use the same pair.
+                            var allUsers = db.Users
+                                .Where(x => !x.Id.Equals(user.Id) && x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
+                            foreach (var u in allUsers)
+                            {
+                                u.SageIdAccessTokenReg = user.SageIdAccessTokenReg;
+                                u.SageIdRefreshTokenReg = user.SageIdRefreshTokenReg;
+                                u.SageIdRefreshToken = null;
+                                u.SageIdAccessToken = null;
+                                u.TokenExpiry = user.TokenExpiry;
+                                u.UpdateDTS(DateTime.Now);
+                                db.Users.AddOrUpdate(u);
+                            }
+
+                            db.Users.AddOrUpdate(user);
+                            db.SaveChanges();
+                            return true;
+                        }
+                        catch (Exception)
+                        {
+                            return await ClientSignIn(user);
+                        }
                     }
-                    catch (Exception)
-                    {
-                        return await ClientSignIn(user);
-                    }
+
+                    return true;
                 }
 
-                return true;
+                return await ClientSignIn(user);
             }
-
-            return await ClientSignIn(user);
         }
 
         internal async Task<bool> ClientSignIn(User user)
         {
-            var db = new Context();
-            var comp = db.Companies.Where(x => x.Id == user.CompanyId).FirstOrDefault();
+            Company comp;
+            using (var db = new Context())
+                comp = db.Companies.Where(x => x.Id == user.CompanyId).FirstOrDefault();
 
             if (!string.IsNullOrEmpty(user.Email))
             {
@@ -1100,13 +1112,13 @@ namespace TORBETOR.SDK.Kernel.Repo
 
 
             // Login starts without being awaited so the loop below can find the browser window and
-            // bring it forward. The title searched for must match the one given to
-            // SignInWebBrowser in the constructor.
+            // bring it forward, until the login ends. The title searched for must match the one
+            // given to SignInWebBrowser in the constructor.
             var loginTask = client.LoginAsync(new { audience = Globals.CurrentSettings.Audience });
 
             var found = false;
 
-            while (!found)
+            while (!found && !loginTask.IsCompleted)
             {
                 await Task.Delay(2000);
                 found = WindowHelper.BringWindowToFront("Sign in with Sage ID");
@@ -1163,26 +1175,28 @@ namespace TORBETOR.SDK.Kernel.Repo
                 user.SageIdAccessTokenReg = result.AccessToken;
                 user.SageIdRefreshToken = null;
                 user.SageIdAccessToken = null;
-                user.TokenExpiry = result.AccessTokenExpiration.DateTime;
+                user.TokenExpiry = result.AccessTokenExpiration.LocalDateTime;
                 user.DTStamp = DateTime.Now;
             }
 
-            var db1 = new Context();
-            db1.Users.AddOrUpdate(user);
-            // The row passed in is saved through a new context, and its tokens are copied to every
-            // row with the same SageIdUUId.
-            var allUsers = db1.Users.Where(x => x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
-            foreach (var u in allUsers)
+            using (var db1 = new Context())
             {
-                u.SageIdAccessTokenReg = user.SageIdAccessTokenReg;
-                u.SageIdRefreshTokenReg = user.SageIdRefreshTokenReg;
-                u.SageIdRefreshToken = null;
-                u.SageIdAccessToken = null;
-                u.TokenExpiry = user.TokenExpiry;
-                u.UpdateDTS(DateTime.Now);
-            }
+                db1.Users.AddOrUpdate(user);
+                // The row passed in is saved through a new context, and its tokens are copied to every
+                // row with the same SageIdUUId.
+                var allUsers = db1.Users.Where(x => x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
+                foreach (var u in allUsers)
+                {
+                    u.SageIdAccessTokenReg = user.SageIdAccessTokenReg;
+                    u.SageIdRefreshTokenReg = user.SageIdRefreshTokenReg;
+                    u.SageIdRefreshToken = null;
+                    u.SageIdAccessToken = null;
+                    u.TokenExpiry = user.TokenExpiry;
+                    u.UpdateDTS(DateTime.Now);
+                }
 
-            db1.SaveChanges();
+                db1.SaveChanges();
+            }
             return true;
         }
 
@@ -1191,6 +1205,11 @@ namespace TORBETOR.SDK.Kernel.Repo
         {
             var success = false;
             var retryCount = 4;
+
+            // Provisioning needs the acting user (the account owner, and the row marked UpToDate
+            // below). A company without users has none, so it is not provisioned.
+            if (user == null)
+                return false;
 
             var extId = string.Empty;
             AccountProvision bpd;
@@ -1304,7 +1323,7 @@ namespace TORBETOR.SDK.Kernel.Repo
 
                         if (authType == AuthType.Cloud)
                         {
-                            if (payload.BusinessAddressIds.Count > 0)
+                            if (payload.BusinessAddressIds.Count > 0 && company.Addresses.Any())
                             {
                                 // The address is attached as changed, like the bridge and the
                                 // user above, so that its new id is stored.
@@ -1472,6 +1491,9 @@ namespace TORBETOR.SDK.Kernel.Repo
             var retryCount = 5;
             var success = false;
             var address = company.Addresses.FirstOrDefault();
+            // A company with no address has no address to update.
+            if (address == null)
+                return true;
 
             if (address.ExternalId == null)
             {

@@ -16,14 +16,16 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public static DateTime SaveUser(User user)
         {
-            Context db = new Context();
-            DateTime dt = DateTime.Now;
+            using (Context db = new Context())
+            {
+                DateTime dt = DateTime.Now;
 
-            UpdateUserEntity(db, user, dt);
+                UpdateUserEntity(db, user, dt);
 
-            SaveDbChanges(db);
+                SaveDbChanges(db);
 
-            return dt;
+                return dt;
+            }
         }
 
         public static void UpdateUserEntity(Context db, User user, DateTime dt)
@@ -60,7 +62,10 @@ namespace TORBETOR.SDK.Kernel.Repo
 
         public static User GetUser(Guid userId, Guid companyId)
         {
-            return GetUser(new Context(), userId, companyId);
+            using (Context db = new Context())
+            {
+                return GetUser(db, userId, companyId);
+            }
         }
 
         /// <summary>
@@ -122,31 +127,34 @@ namespace TORBETOR.SDK.Kernel.Repo
         /// </summary>
         public static User LogInUser(string userName, string password, Guid companyId)
         {
-            Context db = new Context();
-            User user = db.Users
-                          .Where(x => x.PayrollUserName == userName && x.CompanyId == companyId)
-                          .Select(x => x)
-                          .FirstOrDefault();
-
-            if (user == null)
+            using (Context db = new Context())
             {
+                User user = db.Users
+                              .Where(x => x.PayrollUserName == userName && x.CompanyId == companyId)
+                              .Select(x => x)
+                              .FirstOrDefault();
+
+                if (user == null)
+                {
+                    return null;
+                }
+
+                // A stored hash is 64 hex digits; anything else is an old plain password
+                if (user.PayrollUserPassword.Length != 64)
+                {
+                    // Old plain password
+                    string hash = HashUtil.Sha256(user.PayrollUserPassword);
+                    user.PayrollUserPassword = hash;
+                    db.SaveChanges();
+                }
+
+                if (HashUtil.Sha256(password).Equals(user.PayrollUserPassword))
+                {
+                    return user;
+                }
+
                 return null;
             }
-
-            if (user.PayrollUserPassword.Length < 20)
-            {
-                // Old plain password
-                string hash = HashUtil.Sha256(user.PayrollUserPassword);
-                user.PayrollUserPassword = hash;
-                db.SaveChanges();
-            }
-
-            if (HashUtil.Sha256(password).Equals(user.PayrollUserPassword))
-            {
-                return user;
-            }
-
-            return null;
         }
     }
 }

@@ -182,7 +182,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
                 // A SqlDateTime.MinValue passed in (1753-01-01) clears the end date, so COM
                 // callers can reset it. Any other value, including DateTime.MinValue, is stored as
                 // given.
-                if (value == System.Data.SqlTypes.SqlDateTime.MinValue)
+                if (value == System.Data.SqlTypes.SqlDateTime.MinValue.Value)
                 {
                     base.WorkEndDate = new DateTime?();
                 }

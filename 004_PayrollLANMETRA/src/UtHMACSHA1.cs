@@ -24,15 +24,18 @@ namespace Payroll.LANMETRA
             string sLine = "";
 
             strInputText = "";
-            while (sLine != null)
+            using (objStrRdr)
             {
-
-                sLine = objStrRdr.ReadLine();
-                if (sLine != null)
+                while (sLine != null)
                 {
-                    // Lines are rejoined with "\n" whatever the file used, so CRLF input is signed
-                    // and written with LF endings.
-                    strInputText = strInputText + sLine + "\n";
+
+                    sLine = objStrRdr.ReadLine();
+                    if (sLine != null)
+                    {
+                        // Lines are rejoined with "\n" whatever the file used, so CRLF input is signed
+                        // and written with LF endings.
+                        strInputText = strInputText + sLine + "\n";
+                    }
                 }
             }
 

@@ -106,6 +106,15 @@ namespace TORBETOR.Tests
 
             using (var db = new Context())
             {
+                Payslips.DeleteCompanyOldPayslips(db, 90, 1, Guid.Parse(company.Id));
+            }
+            using (var db = new Context())
+            {
+                Assert.Equal(new[] { "new", "other" }, db.Payslips.Select(p => p.Ref).OrderBy(r => r).ToArray());
+            }
+
+            using (var db = new Context())
+            {
                 Payslips.DeleteCompanyOldPayslips(db, 0, 1, Guid.Parse(company.Id));
             }
             using (var db = new Context())

@@ -32,6 +32,9 @@ namespace TORBETOR.Tests
             }
 
             Assert.Null(lib.GetSigninToken("payroll"));
+
+            Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\TORBETOR", false);
+            Assert.Null(lib.GetSigninToken("payroll"));
         }
     }
 

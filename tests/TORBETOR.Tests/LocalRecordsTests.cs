@@ -134,6 +134,10 @@ namespace TORBETOR.Tests
             stored.Save();
             Assert.Equal(stamp, new Employee().GetEmployee(withIdentifier.Id).DTStamp);
 
+            IEmployee noEndDate = new Employee().GetEmployee(withIdentifier.Id);
+            noEndDate.WorkEndDate = noEndDate.WorkEndDate;
+            Assert.Equal(DateTime.MinValue, noEndDate.WorkEndDate);
+
             stored.DeleteLinkedInfo();
             var bare = new Employee().GetEmployee(withIdentifier.Id);
             Assert.Empty(bare.Addresses);

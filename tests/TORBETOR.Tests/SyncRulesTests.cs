@@ -99,6 +99,53 @@ namespace TORBETOR.Tests
         }
 
         [Fact]
+        public void Sync_SendsNoEmployeesOfACompanyNotOptedIn_WhoseFeatureWasAlreadyStored()
+        {
+            var companyId = Guid.Parse(company.Id);
+            Update<SDK.Kernel.Models.Company>(companyId, c => { c.TenantId = Guid.NewGuid(); c.SyncStatus = 1; c.TORBETOROptIn = false; c.TORBETOROptInStatusCode = 204; });
+            using (var db = new Context())
+            {
+                var bridge = db.ConnectedBridges.Single(b => b.CompanyId == companyId);
+                bridge.BusinessId = Guid.NewGuid();
+                bridge.ProductSubscriptionId = Guid.NewGuid();
+                db.SaveChanges();
+            }
+
+            new Sync(Secret).SyncChanges().Wait();
+
+            Assert.Equal(2, Stored<Employee>(employeeId.ToString()).SyncStatus);
+        }
+
+        [Fact]
+        public void CloudSync_CarriesOnPastCompaniesWithoutUsers()
+        {
+            var waiting = NewCompany("R2");
+            waiting.Save();
+            NewEmployee(waiting, "E1", "001").Save();
+            GiveTenant(waiting);
+            Update<SDK.Kernel.Models.Company>(Guid.Parse(company.Id), c => c.SyncStatus = 1);
+            using (var db = new Context())
+            {
+                db.UserRoles.RemoveRange(db.UserRoles);
+                db.Users.RemoveRange(db.Users);
+                db.SaveChanges();
+            }
+
+            new Sync(Secret).SyncChanges().Wait();
+
+            Assert.Null(Stored(waiting).ConnectedBridges.Single().BusinessId);
+        }
+
+        [Fact]
+        public void EmployeeWithANameUnderTwoCharacters_IsOptedOutAndNotSent()
+        {
+            var (stored, cloud) = SendEmployee(e => e.FirstNames = "A");
+
+            Assert.False(stored.TORBETOROptIn);
+            Assert.Empty(cloud.Requests);
+        }
+
+        [Fact]
         public void EmployeeCreated201_StoresItsErmIdAndIsUpToDate()
         {
             var ermId = Guid.NewGuid();

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using TORBETOR.SDK.Com.Kernel.Models;
 using TORBETOR.SDK.Com.Kernel.Models.Interfaces;
@@ -21,6 +24,7 @@ namespace TORBETOR.Tests
             var company = NewCompany("C1");
             company.Save();
             var employee = NewEmployee(company, "E1", "001");
+            ((IEmployeeAddress)employee.AddAddress()).Type = "Reporting";
             employee.Save();
             var payslip = NewPayslip(employee, "2026-11/001");
             payslip.Save();
@@ -28,6 +32,11 @@ namespace TORBETOR.Tests
             var newCompany = NewCompany("C2");
             newCompany.Save();
             NewEmployee(newCompany, "E9", "009").Save();
+            var noAddress = NewCompany("C3");
+            noAddress.Save();
+            new Company().GetCompany(noAddress.Id).DeleteLinkedInfo();
+            NewEmployee(noAddress, "E1", "001").Save();
+            GiveTenant(noAddress);
 
             new Sync(Secret).SyncChanges().Wait();
 
@@ -48,6 +57,7 @@ namespace TORBETOR.Tests
             Assert.True((bool)tenant["features"].Single()["enabled"]);
             Assert.Equal("PASE1", (string)tenant["employees"].Single()["externalId"]);
             Assert.Single(tenant["employees"].Single()["payslips"]);
+            Assert.NotNull(Stored(noAddress).ConnectedBridges.Single().BusinessId);
 
             var changed = new Company().GetCompany(company.Id);
             ((ICompany)changed).Name = "Acme Holdings";
@@ -60,6 +70,9 @@ namespace TORBETOR.Tests
             changedPayslip.TotalGross = 26000;
             changedPayslip.SyncStatus = (int)TORBETOR.SDK.Kernel.SyncStatus.Saved;
             changedPayslip.Save();
+            var changedNoAddress = new Company().GetCompany(noAddress.Id);
+            ((ICompany)changedNoAddress).Name = "Acme Unaddressed";
+            changedNoAddress.Save();
 
             new Sync(Secret).SyncChanges().Wait();
 
@@ -71,6 +84,8 @@ namespace TORBETOR.Tests
             Assert.Equal(26000m, (decimal)sentEmployee["payslips"].Single()["body"]["TotalGross"]);
             Assert.Equal(1, Stored(company).SyncStatus);
             Assert.Equal(1, Stored<SDK.Kernel.Models.Payslip>(payslip.Id).SyncStatus);
+            var noAddressBusinessId = Stored(noAddress).ConnectedBridges.Single().BusinessId;
+            Assert.Equal("Acme Unaddressed", (string)CloudRecords()["businesses"].Single(b => (Guid)b["id"] == noAddressBusinessId)["name"]);
         }
 
         [Fact]
@@ -81,7 +96,7 @@ namespace TORBETOR.Tests
             var user = company.Users[0];
             user.SageIdAccessTokenReg = "expired-access";
             user.SageIdRefreshTokenReg = "refresh-1";
-            user.TokenExpiry = DateTime.Now.AddHours(-3);
+            user.TokenExpiry = DateTime.Now.AddHours(-1);
             company.Save();
             NewEmployee(company, "E1", "001").Save();
             GiveTenant(company);
@@ -106,6 +121,23 @@ namespace TORBETOR.Tests
             var business = CloudRecords()["businesses"].Single(b => (Guid)b["id"] == bridge.BusinessId);
             Assert.Equal("Acme Desktop", (string)business["name"]);
             Assert.Equal(1, Stored(company).SyncStatus);
+        }
+
+        [Fact]
+        public void DesktopSignIn_EndsWhenTheSignInWindowIsClosedBeforeItIsBroughtForward()
+        {
+            WriteSettings(Sync.AuthType.Desktop);
+            var signIn = Task.Run(() => new Sync().ClientSignIn(new SDK.Kernel.Models.User { CompanyId = Guid.NewGuid() }));
+            Form window = null;
+            while (window == null && !signIn.IsCompleted)
+            {
+                Thread.Sleep(50);
+                window = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.IsHandleCreated && f.Text == "Sign in with Sage ID");
+            }
+            window?.Invoke(new Action(window.Close));
+
+            Assert.True(signIn.Wait(TimeSpan.FromSeconds(15)));
+            Assert.False(signIn.Result);
         }
 
         [Fact]

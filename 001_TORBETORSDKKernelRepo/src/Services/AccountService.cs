@@ -273,8 +273,8 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             {
                 AccountProvision accountProvision1 = new AccountProvision();
 
-                // Unlike the CB builder, this one dereferences address without a null check. The
-                // company must have at least one address here.
+                // With no address the ORG payload gets the same placeholder business address as
+                // the CB one: Line1 "Not Provided", country "ZA".
                 var address = company.Addresses.FirstOrDefault();
                 var connectedBridge = company.ConnectedBridges.First();
 
@@ -346,7 +346,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     CountryCode = string.IsNullOrEmpty(company.CountryCode) ? "ZA" : company.CountryCode,
                     BusinessAddresses = new List<BusinessAddress>()
                     {
-                        new BusinessAddress
+                        address != null ? new BusinessAddress
                         {
                             Type = "Business",
                             Line1 = address.Line1,
@@ -355,6 +355,11 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                             City = string.IsNullOrEmpty(address.City) ? null : address.City,
                             PostCode = string.IsNullOrEmpty(address.PostalCode) ? null : address.PostalCode,
                             Country = string.IsNullOrEmpty(address.Country) ? null : address.Country
+                        } : new BusinessAddress
+                        {
+                            Type = "Business",
+                            Line1 = "Not Provided",
+                            Country = "ZA"
                         }
                     }
                 };
@@ -369,8 +374,8 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
 
         public BusinessUpdate CreateBusinessUpdateDto(Company company)
         {
-            // The address is dereferenced below, so a company with no addresses fails here.
-            // BusinessId also requires at least one connected bridge.
+            // A company with no addresses gets the provisioning placeholder address. BusinessId
+            // requires at least one connected bridge.
             CompanyAddress address = company.Addresses.FirstOrDefault();
             return new BusinessUpdate
             {
@@ -383,7 +388,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 TaxNumber = string.IsNullOrEmpty(company.TaxNumber) ? null : company.TaxNumber,
                 Telephone = string.IsNullOrEmpty(company.Telephone) ? null : company.Telephone,
                 Website = string.IsNullOrEmpty(company.Website) ? null : company.Website,
-                BusinessAddress = new BusinessAddress
+                BusinessAddress = address != null ? new BusinessAddress
                 {
                     ExternalId = address.ExternalId,
                     Type = "Business",
@@ -393,6 +398,11 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     City = string.IsNullOrEmpty(address.City) ? null : address.City,
                     PostCode = string.IsNullOrEmpty(address.PostalCode) ? null : address.PostalCode,
                     Country = string.IsNullOrEmpty(address.Country) ? null : address.Country
+                } : new BusinessAddress
+                {
+                    Type = "Business",
+                    Line1 = "Not Provided",
+                    Country = "ZA"
                 }
             };
         }

@@ -123,9 +123,9 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             // The employee address is chosen in this order: Reporting, then Residential, then any
             // address. A candidate must have an AddressLine1 of at least two characters. The
             // company address is simply the first one, with no filtering.
-            var employeeAddress = employee.Addresses.Where(x => x.Type == "Reporting" && x.AddressLine1.Length >= 2).FirstOrDefault();
-            employeeAddress = employeeAddress ?? employee.Addresses.Where(x => x.Type == "Residential" && x.AddressLine1.Length >= 2).FirstOrDefault();
-            employeeAddress = employeeAddress ?? employee.Addresses.Where(x => x.AddressLine1.Length >= 2).FirstOrDefault();
+            var employeeAddress = employee.Addresses.Where(x => x.Type == "Reporting" && x.AddressLine1?.Length >= 2).FirstOrDefault();
+            employeeAddress = employeeAddress ?? employee.Addresses.Where(x => x.Type == "Residential" && x.AddressLine1?.Length >= 2).FirstOrDefault();
+            employeeAddress = employeeAddress ?? employee.Addresses.Where(x => x.AddressLine1?.Length >= 2).FirstOrDefault();
 
             //Create main payslip
             var dto = new Models.DTO.CB.Payslip()

@@ -70,8 +70,9 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
                 {
                     RegistryKey regKey = Registry.CurrentUser;
                     RegistryKey torbetor = regKey.OpenSubKey("SOFTWARE\\TORBETOR");
-                    var val = torbetor.GetValue("token");
-                    torbetor.Close();
+                    // Before any token was created the key does not exist, and there is no token.
+                    var val = torbetor?.GetValue("token");
+                    torbetor?.Close();
                     regKey.Close();
                     if (val != null)
                     {
@@ -128,21 +129,23 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
                 {
                     return false;
                 }
-                var db = new Context();
-                //chk if this is a new user signin else return false
-                var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
-                if (cx == null)
+                using (var db = new Context())
                 {
-                    return false;
-                }
-                var nx = db.Users.Where(x => x.PayrollUserId == payrollUserId && !String.IsNullOrEmpty(x.SageIdUUId) && x.Active && !x.Remove && x.CompanyId == cx.Id).FirstOrDefault();
-                if (nx == null)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    //chk if this is a new user signin else return false
+                    var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
+                    if (cx == null)
+                    {
+                        return false;
+                    }
+                    var nx = db.Users.Where(x => x.PayrollUserId == payrollUserId && !String.IsNullOrEmpty(x.SageIdUUId) && x.Active && !x.Remove && x.CompanyId == cx.Id).FirstOrDefault();
+                    if (nx == null)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception ex)
@@ -156,21 +159,23 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
             try
             {
                 try { TORBETORVistaDbEntityConnection.SetVDbProvider(); } catch (Exception ex) { }
-                var db = new Context();
-                var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
-                if (cx == null)
+                using (var db = new Context())
                 {
-                    return false;
-                }
-                var thirtyDaysAgo = DateTime.Now.AddDays(-45);
-                var nx = db.Users.Where(x => x.Active && !x.Remove && !String.IsNullOrEmpty(x.SageIdUUId) && x.CompanyId == cx.Id && x.TokenExpiry >= thirtyDaysAgo).FirstOrDefault();
-                if (nx == null)
-                {
-                    return false;
-                }
-                else
-                {
-                    return true;
+                    var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
+                    if (cx == null)
+                    {
+                        return false;
+                    }
+                    var thirtyDaysAgo = DateTime.Now.AddDays(-45);
+                    var nx = db.Users.Where(x => x.Active && !x.Remove && !String.IsNullOrEmpty(x.SageIdUUId) && x.CompanyId == cx.Id && x.TokenExpiry >= thirtyDaysAgo).FirstOrDefault();
+                    if (nx == null)
+                    {
+                        return false;
+                    }
+                    else
+                    {
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
