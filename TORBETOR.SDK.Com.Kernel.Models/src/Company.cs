@@ -202,8 +202,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.DTStamp;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.DTStamp ?? DateTime.MinValue;
             }
         }
 

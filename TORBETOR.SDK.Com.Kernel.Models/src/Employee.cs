@@ -148,12 +148,11 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.DateOfBirth;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.DateOfBirth ?? DateTime.MinValue;
             }
             set
             {
-                base.DateOfBirth = new DateTime?(value);
+                base.DateOfBirth = value;
             }
         }
 
@@ -161,12 +160,11 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.LastPayRun;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.LastPayRun ?? DateTime.MinValue;
             }
             set
             {
-                base.LastPayRun = new DateTime?(value);
+                base.LastPayRun = value;
             }
         }
 
@@ -174,8 +172,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.WorkEndDate;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.WorkEndDate ?? DateTime.MinValue;
             }
             set
             {
@@ -184,11 +181,11 @@ namespace TORBETOR.SDK.Com.Kernel.Models
                 // given.
                 if (value == System.Data.SqlTypes.SqlDateTime.MinValue.Value)
                 {
-                    base.WorkEndDate = new DateTime?();
+                    base.WorkEndDate = null;
                 }
                 else
                 {
-                    base.WorkEndDate = new DateTime?(value);
+                    base.WorkEndDate = value;
                 }
             }
         }
@@ -197,12 +194,11 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.WorkStartDate;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.WorkStartDate ?? DateTime.MinValue;
             }
             set
             {
-                base.WorkStartDate = new DateTime?(value);
+                base.WorkStartDate = value;
             }
         }
 
@@ -226,8 +222,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                DateTime? dateNullable = base.DTStamp;
-                return !dateNullable.HasValue ? DateTime.MinValue : dateNullable.GetValueOrDefault();
+                return base.DTStamp ?? DateTime.MinValue;
             }
         }
 

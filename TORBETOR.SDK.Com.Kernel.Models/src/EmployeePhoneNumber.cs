@@ -27,9 +27,8 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var utcNullyDTStamp = base.DTStamp;
                 // A null timestamp reads as DateTime.MinValue because COM dates are not nullable.
-                return (utcNullyDTStamp == null) ? DateTime.MinValue : utcNullyDTStamp.GetValueOrDefault();
+                return base.DTStamp ?? DateTime.MinValue;
             }
         }
 

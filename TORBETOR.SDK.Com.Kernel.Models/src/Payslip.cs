@@ -147,10 +147,9 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var processDateNully = base.ProcessDate;
                 // A missing date is returned as DateTime.MinValue, because COM has no nullable
                 // date; a client cannot tell it from a stored MinValue.
-                return (processDateNully == null) ? DateTime.MinValue : processDateNully.GetValueOrDefault();
+                return base.ProcessDate ?? DateTime.MinValue;
             }
             set { base.ProcessDate = value; }
         }
@@ -159,8 +158,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get 
             {
-                var publishedDateNulFly = base.PublishedDate;
-                return (publishedDateNulFly == null) ? DateTime.MinValue : publishedDateNulFly.GetValueOrDefault(); 
+                return base.PublishedDate ?? DateTime.MinValue;
             }
             set { base.PublishedDate = value; }
         }
@@ -225,8 +223,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var payPeriodFrom = base.PayPeriodFrom;
-                return (payPeriodFrom == null) ? DateTime.MinValue : payPeriodFrom.GetValueOrDefault();
+                return base.PayPeriodFrom ?? DateTime.MinValue;
             }
             set { base.PayPeriodFrom = value; }
         }
@@ -235,8 +232,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var payPeriodTo = base.PayPeriodTo;
-                return (payPeriodTo == null) ? DateTime.MinValue : payPeriodTo.GetValueOrDefault();
+                return base.PayPeriodTo ?? DateTime.MinValue;
             }
             set { base.PayPeriodTo = value; }
         }
@@ -257,8 +253,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var dateSentNulFly = base.DateSent;
-                return (dateSentNulFly == null) ? DateTime.MinValue : dateSentNulFly.GetValueOrDefault();
+                return base.DateSent ?? DateTime.MinValue;
             }
             set { base.DateSent = value; }
         }
@@ -277,8 +272,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         {
             get
             {
-                var utcNullyDTStamp = base.DTStamp;
-                return (utcNullyDTStamp == null) ? DateTime.MinValue : utcNullyDTStamp.GetValueOrDefault();
+                return base.DTStamp ?? DateTime.MinValue;
             }
         }
 
