@@ -86,7 +86,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
             {
                 var connectedBridge = new ConnectedBridge();
                 ObjUtil.CopyObjectProperties(company.ConnectedBridges.FirstOrDefault(), connectedBridge);
-                this.ConnectedBridgeInfo = connectedBridge; ;
+                this.ConnectedBridgeInfo = connectedBridge;
             }
             else
             {
@@ -303,8 +303,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
                 company.RetryCount = 0;
                 // A pending expiry update (UpdateExpiresDate) keeps its status, so the sync sends it.
                 company.SyncStatus = company.SyncStatus == (int)Sync.SyncStatus.UpdateExpireDate ? company.SyncStatus : (int)TORBETOR.SDK.Kernel.SyncStatus.Saved;
-                DateTime DTStamp;
-                DTStamp = TORBETOR.SDK.Kernel.Repo.Companies.SaveCompany(company);
+                DateTime DTStamp = TORBETOR.SDK.Kernel.Repo.Companies.SaveCompany(company);
 
                 this.UpdateDTS(DTStamp);
                 foreach (var item in this.Addresses)
@@ -329,8 +328,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         public Company DeleteLinkedInfo()
         {
            var deletedCompany = TORBETOR.SDK.Kernel.Repo.Companies.DeleteLinkedInfo(this.GetCompanyEF());
-           var comm = new Company(deletedCompany);
-            return comm;
+            return new Company(deletedCompany);
         }
         
 
@@ -389,9 +387,8 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         public void UpdateExpiresDate(DateTime expireDate)
         {
             ConnectedBridgeInfo.Expires = expireDate;
-            // Sets the raw value 6 directly, not a named SyncStatus value. Nothing is stored until
-            // Save.
-            SyncStatus = 6;
+            // Nothing is stored until Save.
+            SyncStatus = (int)Sync.SyncStatus.UpdateExpireDate;
         }
 
 

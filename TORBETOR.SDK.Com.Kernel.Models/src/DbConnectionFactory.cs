@@ -10,7 +10,7 @@ namespace TORBETOR.SDK.Com.Kernel.Models
     [ComVisible(true)]
     public class DbConnectionFactory : Interfaces.IDbConnectionFactory
     {
-        public bool ProviderInitialized => Context.DbConnectionFactory != null ? true : false;
+        public bool ProviderInitialized => Context.DbConnectionFactory != null;
         public void SetSqlProvider(string connStrSql)
         {
             if (Context.DbConnectionFactory == null)

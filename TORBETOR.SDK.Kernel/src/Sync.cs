@@ -141,7 +141,7 @@ namespace TORBETOR.SDK.Kernel.Repo
 
             // SubmittedToServer companies that have reached the retry ceiling are skipped. Other
             // statuses are still processed whatever their count.
-            if (company.SyncStatus == 3 && company.RetryCount >= MaxCompanyRetryCount)
+            if (company.SyncStatus == (int)SyncStatus.SubmittedToServer && company.RetryCount >= MaxCompanyRetryCount)
             {
                 Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Max retry count reached for company {companyId}. SyncStatus: {company.SyncStatus}, RetryCount: {company.RetryCount}");
                 return;
@@ -251,7 +251,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                     return;
                 }
 
-                ((AccountService)accService).AuthToken = accessToken;
+                accService.AuthToken = accessToken;
 
                 var success = true;
                 // Company data is sent when the company is not UpToDate or the acting user was
@@ -340,7 +340,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Starting employee sync for company {companyId}");
                     var EmpRecords = 0;
                     var EmpTotalEecords = 0;
-                    ((EmployeeService)empService).AuthToken = accessToken;
+                    empService.AuthToken = accessToken;
                     var employeeCompleteList = db.Employees.Where(x => x.CompanyId == companyId && x.SyncStatus != (int)SyncStatus.UpToDate && x.RetryCount < MaxEmployeeRetryCount && !string.IsNullOrEmpty(x.EmployeeIdentifier)).AsNoTracking().ToList();
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Found {employeeCompleteList.Count} employees to sync for company {companyId}");
                     // The company must have at least one connected bridge. Its product name is
@@ -386,7 +386,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Starting payslip sync for company {companyId}");
                     var records = 0;
                     var totalEecords = 0;
-                    ((PayslipService)payService).AuthToken = accessToken;
+                    payService.AuthToken = accessToken;
                     // The list is read after the employee stage, so ErmIds assigned during that
                     // stage are already present. Only employees with an ErmId have payslips sent,
                     // which the filter below enforces.

@@ -285,7 +285,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 {
                     accountProvision1.Account = new Account
                     {
-                        Id = accountId.ToString()
+                        Id = accountId
                     };
                 }
                 else
