@@ -237,11 +237,11 @@ namespace TORBETOR.SDK.Com.Kernel.Models
         /// </summary>
         public User AddUser()
         {
-            User User = new User();
-            User.CompanyId = base.Id;
-            User.SyncStatus = (int)TORBETOR.SDK.Kernel.SyncStatus.Waiting;
-            lstUsers.Add(User);
-            return User;
+            User user = new User();
+            user.CompanyId = base.Id;
+            user.SyncStatus = (int)TORBETOR.SDK.Kernel.SyncStatus.Waiting;
+            lstUsers.Add(user);
+            return user;
         }
 
         /// <summary>

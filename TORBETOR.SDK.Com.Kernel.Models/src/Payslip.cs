@@ -78,36 +78,36 @@ namespace TORBETOR.SDK.Com.Kernel.Models
                 lstAnnualLeaves.Add(objPal);
             }
 
-            foreach (var pal in payslip.PayslipBenefits)
+            foreach (var benefit in payslip.PayslipBenefits)
             {
-                var objPal = new PayslipBenefit();
-                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipBenefit>(pal, objPal);
+                var objBenefit = new PayslipBenefit();
+                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipBenefit>(benefit, objBenefit);
 
-                lstBenefits.Add(objPal);
+                lstBenefits.Add(objBenefit);
             }
 
-            foreach (var pal in payslip.PayslipCompanyContributions)
+            foreach (var contribution in payslip.PayslipCompanyContributions)
             {
-                var objPal = new PayslipCompanyContribution();
-                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipCompanyContribution>(pal, objPal);
+                var objContribution = new PayslipCompanyContribution();
+                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipCompanyContribution>(contribution, objContribution);
 
-                lstCompanyContributions.Add(objPal);
+                lstCompanyContributions.Add(objContribution);
             }
 
-            foreach (var pal in payslip.PayslipDeductions)
+            foreach (var deduction in payslip.PayslipDeductions)
             {
-                var objPal = new PayslipDeduction();
-                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipDeduction>(pal, objPal);
+                var objDeduction = new PayslipDeduction();
+                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipDeduction>(deduction, objDeduction);
 
-                lstDeductions.Add(objPal);
+                lstDeductions.Add(objDeduction);
             }
 
-            foreach (var pal in payslip.PayslipPayments)
+            foreach (var payment in payslip.PayslipPayments)
             {
-                var objPal = new PayslipPayment();
-                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipPayment>(pal, objPal);
+                var objPayment = new PayslipPayment();
+                SDK.Kernel.Utilities.ObjUtil.CopyObjectProperties<SDK.Kernel.Models.PayslipPayment>(payment, objPayment);
 
-                lstPayments.Add(objPal);
+                lstPayments.Add(objPayment);
             }
         }
 
@@ -321,50 +321,50 @@ namespace TORBETOR.SDK.Com.Kernel.Models
 
         public PayslipBenefit AddBenefit()
         {
-            var pal = new PayslipBenefit
+            var benefit = new PayslipBenefit
             {
                 PayslipId = base.Id
             };
 
-            lstBenefits.Add(pal);
+            lstBenefits.Add(benefit);
 
-            return pal;
+            return benefit;
         }
 
         public PayslipCompanyContribution AddCompanyContribution()
         {
-            var pal = new PayslipCompanyContribution
+            var contribution = new PayslipCompanyContribution
             {
                 PayslipId = base.Id
             };
 
-            lstCompanyContributions.Add(pal);
+            lstCompanyContributions.Add(contribution);
 
-            return pal;
+            return contribution;
         }
 
         public PayslipDeduction AddDeduction()
         {
-            var pal = new PayslipDeduction
+            var deduction = new PayslipDeduction
             {
                 PayslipId = base.Id
             };
 
-            lstDeductions.Add(pal);
+            lstDeductions.Add(deduction);
 
-            return pal;
+            return deduction;
         }
 
         public PayslipPayment AddPayment()
         {
-            var pal = new PayslipPayment
+            var payment = new PayslipPayment
             {
                 PayslipId = base.Id
             };
 
-            lstPayments.Add(pal);
+            lstPayments.Add(payment);
 
-            return pal;
+            return payment;
         }
 
         /// <summary>

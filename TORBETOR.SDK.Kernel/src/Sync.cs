@@ -339,7 +339,7 @@ namespace TORBETOR.SDK.Kernel.Repo
 
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Starting employee sync for company {companyId}");
                     var EmpRecords = 0;
-                    var EmpTotalEecords = 0;
+                    var EmpTotalRecords = 0;
                     empService.AuthToken = accessToken;
                     var employeeCompleteList = db.Employees.Where(x => x.CompanyId == companyId && x.SyncStatus != (int)SyncStatus.UpToDate && x.RetryCount < MaxEmployeeRetryCount && !string.IsNullOrEmpty(x.EmployeeIdentifier)).AsNoTracking().ToList();
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncCompanyChanges: Found {employeeCompleteList.Count} employees to sync for company {companyId}");
@@ -351,12 +351,12 @@ namespace TORBETOR.SDK.Kernel.Repo
                         // Paging runs over the in-memory list fixed at query time and ordered by
                         // Id. Status changes made while the loop runs therefore never shift which
                         // records fall on a page.
-                        var employees = employeeCompleteList.OrderBy(x => x.Id).Skip(EmpTotalEecords).Take(maxEmpRecords).ToList();
+                        var employees = employeeCompleteList.OrderBy(x => x.Id).Skip(EmpTotalRecords).Take(maxEmpRecords).ToList();
                         EmpRecords = employees.Count();
-                        EmpTotalEecords += EmpRecords;
+                        EmpTotalRecords += EmpRecords;
                         if (EmpRecords == 0)
                             break;
-                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployees: Processing batch of {EmpRecords} employees for company {companyId} (Total processed: {EmpTotalEecords})");
+                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployees: Processing batch of {EmpRecords} employees for company {companyId} (Total processed: {EmpTotalRecords})");
                         // This re-reads the batch and applies the pending and termination filters
                         // again. It also loads addresses, phone numbers and email addresses, so it
                         // can return fewer rows than the batch holds.
@@ -381,11 +381,11 @@ namespace TORBETOR.SDK.Kernel.Repo
                         await Task.Delay(1000);
 
                     } while (EmpRecords > 0);
-                    Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployees: Completed employee sync for company {companyId}. Total employees processed: {EmpTotalEecords}");
+                    Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployees: Completed employee sync for company {companyId}. Total employees processed: {EmpTotalRecords}");
 
                     Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Starting payslip sync for company {companyId}");
                     var records = 0;
-                    var totalEecords = 0;
+                    var totalRecords = 0;
                     payService.AuthToken = accessToken;
                     // The list is read after the employee stage, so ErmIds assigned during that
                     // stage are already present. Only employees with an ErmId have payslips sent,
@@ -399,11 +399,11 @@ namespace TORBETOR.SDK.Kernel.Repo
 
                     do
                     {
-                        var employees = employeesCompleteList.Where(x => x.ErmId != null).OrderBy(x => x.Id).Skip(totalEecords).Take(maxEmpRecords).ToList();
+                        var employees = employeesCompleteList.Where(x => x.ErmId != null).OrderBy(x => x.Id).Skip(totalRecords).Take(maxEmpRecords).ToList();
                         records = employees.Count();
-                        totalEecords += records;
+                        totalRecords += records;
 
-                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Processing batch of {records} employees for payslip sync, company {companyId} (Total processed: {totalEecords})");
+                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Processing batch of {records} employees for payslip sync, company {companyId} (Total processed: {totalRecords})");
 
                         if (records == 0)
                             break;
@@ -432,7 +432,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                         await Task.Delay(1000);
 
                     } while (records > 0);
-                    Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Completed payslip sync for company {companyId}. Total payslips processed across {totalEecords} employees");
+                    Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncPayslips: Completed payslip sync for company {companyId}. Total payslips processed across {totalRecords} employees");
                 }
                 else
                 {
@@ -792,14 +792,14 @@ namespace TORBETOR.SDK.Kernel.Repo
                             continue;
                         }
 
-                        var enployeeIdentifier = employee.EmployeeIdentifier;
+                        var employeeIdentifier = employee.EmployeeIdentifier;
                         // Identifiers shorter than three characters are compared with a "PAS"
                         // prefix, so "12" is matched against "PAS12". The comparison ignores case
                         // under the current culture.
                         if (employee.EmployeeIdentifier.Length < 3)
-                            enployeeIdentifier = $"PAS{employee.EmployeeIdentifier}";
+                            employeeIdentifier = $"PAS{employee.EmployeeIdentifier}";
                             
-                        if (enployeeIdentifier.Equals(emp.External.Id, StringComparison.CurrentCultureIgnoreCase))
+                        if (employeeIdentifier.Equals(emp.External.Id, StringComparison.CurrentCultureIgnoreCase))
                         {
                             employee.ErmId = emp.Id;
                             isCreateEmployee = false;
@@ -808,7 +808,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                         }
 
                         isCreateEmployee = true;
-                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployeeChanges: Employee {employee.Id} - External ID mismatch (Expected: {enployeeIdentifier}, Found: {emp.External.Id})");
+                        Logs.LogDebugWrite(NLog.LogLevel.Info, $"SyncEmployeeChanges: Employee {employee.Id} - External ID mismatch (Expected: {employeeIdentifier}, Found: {emp.External.Id})");
                     }
                     // The lookup result and the SubmittedToServer status are saved before any
                     // send. The retry count restarts at zero for the create or update that
@@ -1151,15 +1151,15 @@ namespace TORBETOR.SDK.Kernel.Repo
                 var claim = result.User.Claims;
                 // The SageID identity is the text after the last '|' of the first identity_ids
                 // claim that starts with "SageID|". For example, "SageID|abc" gives "abc".
-                var contactIDs = claim.Where(x => x.Type.Equals("https://sage.com/sci/identity_ids") && x.Value.StartsWith("SageID|")).Select(x => x.Value).FirstOrDefault().Split('|').Last();
+                var sageId = claim.Where(x => x.Type.Equals("https://sage.com/sci/identity_ids") && x.Value.StartsWith("SageID|")).Select(x => x.Value).FirstOrDefault().Split('|').Last();
 
                 // A row already bound to a SageID accepts only that same identity. Signing in as
                 // anyone else is refused without saving.
                 if (user.SageIdUUId == null)
                 {
-                    user.SageIdUUId = contactIDs;
+                    user.SageIdUUId = sageId;
                 }
-                else if (user.SageIdUUId != contactIDs)
+                else if (user.SageIdUUId != sageId)
                 {
                     MessageBox.Show("The Sage Account login for " + comp.Name + " is " + user.Email +". This user is required to renew the Sage Account token.", "Login Error", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
                     return false;
@@ -1179,12 +1179,12 @@ namespace TORBETOR.SDK.Kernel.Repo
                 user.DTStamp = DateTime.Now;
             }
 
-            using (var db1 = new Context())
+            using (var db = new Context())
             {
-                db1.Users.AddOrUpdate(user);
+                db.Users.AddOrUpdate(user);
                 // The row passed in is saved through a new context, and its tokens are copied to every
                 // row with the same SageIdUUId.
-                var allUsers = db1.Users.Where(x => x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
+                var allUsers = db.Users.Where(x => x.SageIdUUId.Equals(user.SageIdUUId)).ToList();
                 foreach (var u in allUsers)
                 {
                     u.SageIdAccessTokenReg = user.SageIdAccessTokenReg;
@@ -1195,7 +1195,7 @@ namespace TORBETOR.SDK.Kernel.Repo
                     u.UpdateDTS(DateTime.Now);
                 }
 
-                db1.SaveChanges();
+                db.SaveChanges();
             }
             return true;
         }
@@ -1299,9 +1299,9 @@ namespace TORBETOR.SDK.Kernel.Repo
                         // otherwise from the payload itself.
                         if (payload.ProductInstances.Count > 0)
                         {
-                            var prodINs = payload.ProductInstances[0];
-                            company.TenantId = prodINs.TenantId;
-                            connBridge.ProductInstanceId = prodINs.Id;
+                            var productInstance = payload.ProductInstances[0];
+                            company.TenantId = productInstance.TenantId;
+                            connBridge.ProductInstanceId = productInstance.Id;
                         }
                         else
                             company.TenantId = payload.TenantId;

@@ -271,7 +271,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
         {
             try
             {
-                AccountProvision accountProvision1 = new AccountProvision();
+                AccountProvision accountProvision = new AccountProvision();
 
                 // With no address the ORG payload gets the same placeholder business address as
                 // the CB one: Line1 "Not Provided", country "ZA".
@@ -283,19 +283,19 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 // SiteCode, with the user as owner.
                 if (!string.IsNullOrEmpty(accountId))
                 {
-                    accountProvision1.Account = new Account
+                    accountProvision.Account = new Account
                     {
                         Id = accountId
                     };
                 }
                 else
                 {
-                    accountProvision1.Account = new Account
+                    accountProvision.Account = new Account
                     {
                         ExternalId = company.SiteCode,
                         ExternalSource = "SageZA"
                     };
-                    accountProvision1.User = new Models.DTO.CB.User
+                    accountProvision.User = new Models.DTO.CB.User
                     {
                         Email = user.Email,
                         FirstName = user.FirstName,
@@ -306,7 +306,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                         ExternalSource = company.SiteCode
                     };
                 }
-                accountProvision1.ProductSubscription = new ProductSubscription
+                accountProvision.ProductSubscription = new ProductSubscription
                 {
                     BackOfficeId = company.SiteCode,
                     BackOfficeSource = "CRM",
@@ -314,7 +314,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     SubscriptionId = company.SiteCode,
                     Origin = connectedBridge.LicenseProvider
                 };
-                accountProvision1.ProductSubscription.ProductLicenses = new List<ProductLicenceOrg>()
+                accountProvision.ProductSubscription.ProductLicenses = new List<ProductLicenceOrg>()
                 {
                     new ProductLicenceOrg
                     {
@@ -327,9 +327,9 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 // The org payload carries its licence inside ProductSubscription.ProductLicenses,
                 // so the top-level list is cleared here. The CB payload does the reverse and adds
                 // to the top-level ProductLicences.
-                accountProvision1.ProductLicences = null;
+                accountProvision.ProductLicences = null;
 
-                accountProvision1.Business = new Business
+                accountProvision.Business = new Business
                 {
                     CompanyId = company.Id,
                     Name = company.Name,
@@ -363,7 +363,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                         }
                     }
                 };
-                return accountProvision1;
+                return accountProvision;
             }
             catch (Exception)
             {

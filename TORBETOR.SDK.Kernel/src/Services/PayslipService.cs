@@ -41,10 +41,10 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
-        private decimal RoundUpToDecim(double? value)
+        private decimal RoundToTwoDecimals(double? value)
         {
-            // A null value becomes 0.00. This rounds to the nearest cent rather than up: 12.3456
-            // gives 12.35. An exact midpoint goes to the even cent, so 0.125 gives 0.12.
+            // A null value becomes 0.00. This rounds to the nearest cent: 12.3456 gives 12.35. An
+            // exact midpoint goes to the even cent, so 0.125 gives 0.12.
             return (decimal)Math.Round(value ?? 0f, 2);
         }
 
@@ -137,16 +137,16 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 PeriodEnd = payslip.PayPeriodTo,
                 PayFrequency = ((Payslips.PayFrequency)payslip.PayFrequency).ToString(),
                 PaymentMethod = ((Payslips.PaymentMethod)payslip.PaymentMethod).ToString(),
-                HoursPerPeriod = RoundUpToDecim(payslip.HoursPerPeriod),
-                TotalCompanyContrib = RoundUpToDecim(payslip.TotalCompanyContrib),
-                TotalCompanyContribTD = RoundUpToDecim(payslip.TotalCompanyContribTD),
-                RatePerHour = RoundUpToDecim(payslip.RatePerHour),
-                TotalDeductions = RoundUpToDecim(payslip.TotalDeductions),
-                TotalDeductionsTD = RoundUpToDecim(payslip.TotalDeductionsTD),
-                TotalGross = RoundUpToDecim(payslip.TotalGross),
-                TotalGrossTD = RoundUpToDecim(payslip.TotalGrossTD),
-                TotalNettSalary = RoundUpToDecim(payslip.TotalNettSalary),
-                TotalNettSalaryTD = RoundUpToDecim(payslip.TotalNettSalaryTD),
+                HoursPerPeriod = RoundToTwoDecimals(payslip.HoursPerPeriod),
+                TotalCompanyContrib = RoundToTwoDecimals(payslip.TotalCompanyContrib),
+                TotalCompanyContribTD = RoundToTwoDecimals(payslip.TotalCompanyContribTD),
+                RatePerHour = RoundToTwoDecimals(payslip.RatePerHour),
+                TotalDeductions = RoundToTwoDecimals(payslip.TotalDeductions),
+                TotalDeductionsTD = RoundToTwoDecimals(payslip.TotalDeductionsTD),
+                TotalGross = RoundToTwoDecimals(payslip.TotalGross),
+                TotalGrossTD = RoundToTwoDecimals(payslip.TotalGrossTD),
+                TotalNettSalary = RoundToTwoDecimals(payslip.TotalNettSalary),
+                TotalNettSalaryTD = RoundToTwoDecimals(payslip.TotalNettSalaryTD),
                 Position = string.IsNullOrEmpty(employee.Position) ? null : ReplaceCharacters(employee.Position),
                 Title = string.IsNullOrEmpty(employee.Title) ? null : ReplaceCharacters(employee.Title),
                 FirstNames = string.IsNullOrEmpty(employee.FirstNames) ? null : ReplaceCharacters(employee.FirstNames),
@@ -195,8 +195,8 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     dto.Payments.Add(new Payment()
                     {
                         Description = ReplaceCharacters(payment.Description),
-                        Hours = RoundUpToDecim(payment.Hours),
-                        Total = RoundUpToDecim(payment.Total)
+                        Hours = RoundToTwoDecimals(payment.Hours),
+                        Total = RoundToTwoDecimals(payment.Total)
                     });
                 }
             }
@@ -210,7 +210,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     dto.Deductions.Add(new Deduction()
                     {
                         Description = ReplaceCharacters(deduction.Description),
-                        Total = RoundUpToDecim(deduction.Total),
+                        Total = RoundToTwoDecimals(deduction.Total),
                     });
                 }
             }
@@ -224,7 +224,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     dto.CompanyContributions.Add(new CompanyContribution()
                     {
                         Description = ReplaceCharacters(contribution.Description),
-                        Total = RoundUpToDecim(contribution.Total),
+                        Total = RoundToTwoDecimals(contribution.Total),
                     });
                 }
             }
@@ -238,7 +238,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                     dto.Benefits.Add(new Benefit()
                     {
                         Description = ReplaceCharacters(benefit.Description),
-                        Total = RoundUpToDecim(benefit.Total),
+                        Total = RoundToTwoDecimals(benefit.Total),
                     });
                 }
             }

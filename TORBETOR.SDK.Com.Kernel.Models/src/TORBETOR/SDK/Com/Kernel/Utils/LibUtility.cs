@@ -132,13 +132,13 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
                 using (var db = new Context())
                 {
                     //chk if this is a new user signin else return false
-                    var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
-                    if (cx == null)
+                    var company = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
+                    if (company == null)
                     {
                         return false;
                     }
-                    var nx = db.Users.Where(x => x.PayrollUserId == payrollUserId && !String.IsNullOrEmpty(x.SageIdUUId) && x.Active && !x.Remove && x.CompanyId == cx.Id).FirstOrDefault();
-                    if (nx == null)
+                    var user = db.Users.Where(x => x.PayrollUserId == payrollUserId && !String.IsNullOrEmpty(x.SageIdUUId) && x.Active && !x.Remove && x.CompanyId == company.Id).FirstOrDefault();
+                    if (user == null)
                     {
                         return true;
                     }
@@ -161,14 +161,14 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
                 try { TORBETORVistaDbEntityConnection.SetVDbProvider(); } catch (Exception ex) { }
                 using (var db = new Context())
                 {
-                    var cx = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
-                    if (cx == null)
+                    var company = db.Companies.Where(x => x.CompanyIdentifier.Equals(CompanyIdentifier)).FirstOrDefault();
+                    if (company == null)
                     {
                         return false;
                     }
-                    var thirtyDaysAgo = DateTime.Now.AddDays(-45);
-                    var nx = db.Users.Where(x => x.Active && !x.Remove && !String.IsNullOrEmpty(x.SageIdUUId) && x.CompanyId == cx.Id && x.TokenExpiry >= thirtyDaysAgo).FirstOrDefault();
-                    if (nx == null)
+                    var fortyFiveDaysAgo = DateTime.Now.AddDays(-45);
+                    var user = db.Users.Where(x => x.Active && !x.Remove && !String.IsNullOrEmpty(x.SageIdUUId) && x.CompanyId == company.Id && x.TokenExpiry >= fortyFiveDaysAgo).FirstOrDefault();
+                    if (user == null)
                     {
                         return false;
                     }
@@ -211,12 +211,12 @@ namespace TORBETOR.SDK.Com.Kernel.Utils
             {
                 try { TORBETORVistaDbEntityConnection.SetVDbProvider(); } catch (Exception ex) { }
 
-                var __dx = new Context();
-                foreach (var comp in __dx.Companies.Where(x => x.SiteCode.ToUpper() == siteCode.ToUpper() && x.Active))
+                var db = new Context();
+                foreach (var comp in db.Companies.Where(x => x.SiteCode.ToUpper() == siteCode.ToUpper() && x.Active))
                 {
-                    ICompany company_i = (new TORBETOR.SDK.Com.Kernel.Models.Company()).GetCompanyByIdentifier(comp.CompanyIdentifier);
-                    company_i.UpdateExpiresDate(expiresDate);
-                    company_i.Save();
+                    ICompany company = (new TORBETOR.SDK.Com.Kernel.Models.Company()).GetCompanyByIdentifier(comp.CompanyIdentifier);
+                    company.UpdateExpiresDate(expiresDate);
+                    company.Save();
                 }
             }
             catch (Exception ex)
