@@ -16,7 +16,7 @@ using Auth0.OidcClient;
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Kernel.Models.DTO;
 using TORBETOR.SDK.Kernel.Models.DTO.CB;
-using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
+using TORBETOR.SDK.Kernel.Models.DTO.Services;
 using TORBETOR.SDK.Kernel.Repo.Services;
 using TORBETOR.SDK.Kernel.Utilities;
 using IdentityModel.OidcClient;

@@ -1,7 +1,7 @@
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Kernel.Models.DTO;
 using TORBETOR.SDK.Kernel.Models.DTO.CB;
-using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
+using TORBETOR.SDK.Kernel.Models.DTO.Services;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -27,7 +27,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
         /// </summary>
         public AccountService(string authToken)
         { 
-            ServiceSettings = new Models.DTO.Sevices.Settings
+            ServiceSettings = new Models.DTO.Services.Settings
             {
                 APIDomainUrl = $"https://{Globals.CurrentSettings.CloudAPIDomain}",
                 IDDomainUrl = $"https://{Globals.CurrentSettings.CloudIDDomain}",

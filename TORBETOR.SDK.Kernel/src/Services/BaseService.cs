@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NLog;
-using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
+using TORBETOR.SDK.Kernel.Models.DTO.Services;
 
 namespace TORBETOR.SDK.Kernel.Repo.Services
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TORBETOR.SDK.Kernel.Models;
-using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
+using TORBETOR.SDK.Kernel.Models.DTO.Services;
 using TORBETOR.SDK.Kernel.Models.DTO.CB;
 
 namespace TORBETOR.SDK.Kernel.Repo.Services
@@ -20,7 +20,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
 
         public EmployeeService(string authToken)
         {
-            ServiceSettings = new Models.DTO.Sevices.Settings()
+            ServiceSettings = new Models.DTO.Services.Settings()
             {
                 APIDomainUrl = $"https://{Globals.CurrentSettings.CloudAPIDomain}",
                 TokenSchemeName = Globals.AuthorizationName,

@@ -1,6 +1,6 @@
 using TORBETOR.SDK.Kernel.Models;
 using TORBETOR.SDK.Kernel.Models.DTO.CB;
-using TORBETOR.SDK.Kernel.Models.DTO.Sevices;
+using TORBETOR.SDK.Kernel.Models.DTO.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
         /// </summary>
         public PayslipService(string authToken)
         {
-            ServiceSettings = new Models.DTO.Sevices.Settings()
+            ServiceSettings = new Models.DTO.Services.Settings()
             {
                 APIDomainUrl = $"https://{Globals.CurrentSettings.CloudAPIDomain}",
                 TokenSchemeName = Globals.AuthorizationName,

@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace TORBETOR.SDK.Kernel.Models.DTO.Sevices
+namespace TORBETOR.SDK.Kernel.Models.DTO.Services
 {
     /// <summary>
     /// Where a service client sends its calls and the token it signs them with.
