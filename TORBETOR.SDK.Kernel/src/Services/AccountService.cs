@@ -44,9 +44,9 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             // Tokens are requested from the identity domain. Every other call goes to the API
             // domain.
             string path = $"/oauth/token";
-            string method = $"Get M2M Token";
+            string logMessageHint = $"Get M2M Token";
             string url = $"{ServiceSettings.IDDomainUrl}{path}";
-            return await SendAsync<AuthResult>(HttpMethod.Post, url, authRequest, method);
+            return await SendAsync<AuthResult>(HttpMethod.Post, url, authRequest, logMessageHint);
         }
         public async Task<ApiResult<AccountProvisionResult>> ProvisionAccountCB(Guid X_Idempotency_Key, AccountProvision accountProvision)
         {
@@ -54,37 +54,37 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             // The caller's Guid goes out as the X-Idempotency-Key header. A repeat of the same
             // logical request should reuse the same Guid.
             var x_Idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Provision CB Company Id: {accountProvision.Business.CompanyId}";
+            string logMessageHint = $"Provision CB Company Id: {accountProvision.Business.CompanyId}";
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
-            return await SendAsync<AccountProvisionResult>(HttpMethod.Post, url, accountProvision, method, x_Idempotency_Key);
+            return await SendAsync<AccountProvisionResult>(HttpMethod.Post, url, accountProvision, logMessageHint, x_Idempotency_Key);
         }
         public async Task<ApiResult<AccountProvisionResult>> ProvisionAccountORG(Guid X_Idempotency_Key, AccountProvision accountProvision)
         {
             string path = $"/organisation/v3/provision/account";
             var x_Idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Provision Org Company Id: {accountProvision.Business.CompanyId}";
+            string logMessageHint = $"Provision Org Company Id: {accountProvision.Business.CompanyId}";
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
-            return await SendAsync<AccountProvisionResult>(HttpMethod.Post, url, accountProvision, method, x_Idempotency_Key);
+            return await SendAsync<AccountProvisionResult>(HttpMethod.Post, url, accountProvision, logMessageHint, x_Idempotency_Key);
         }
         public async Task<ApiResult<string>> UpdateBusinessCB(Guid X_Idempotency_Key, BusinessUpdate businessUpdate)
         {
             string path = $"/bridge/v1/Businesses/" + businessUpdate.BusinessId;
             (string, string) idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Update CB Company Id: {businessUpdate.CompanyId}";
+            string logMessageHint = $"Update CB Company Id: {businessUpdate.CompanyId}";
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
             // System.Net.Http in .NET Framework 4.8 has no HttpMethod.Patch, so the verb is built
             // from its name.
             HttpMethod patch = new HttpMethod("PATCH");
-            return await SendAsync<string>(patch, url, businessUpdate, method, idempotency_Key);
+            return await SendAsync<string>(patch, url, businessUpdate, logMessageHint, idempotency_Key);
         }
         public async Task<ApiResult<string>> UpdateBusinessORG(Guid X_Idempotency_Key, BusinessUpdate businessUpdate)
         {
             string path = $"/organisation/v1/businesses/" + businessUpdate.BusinessId;
             (string, string) idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Update ORG Company Id: {businessUpdate.CompanyId}";
+            string logMessageHint = $"Update ORG Company Id: {businessUpdate.CompanyId}";
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
             HttpMethod patch = new HttpMethod("PATCH");
-            return await SendAsync<string>(patch, url, businessUpdate, method, idempotency_Key);
+            return await SendAsync<string>(patch, url, businessUpdate, logMessageHint, idempotency_Key);
         }
         public async Task<ApiResult<string>> UpdateTORBETORFeature(Guid X_Idempotency_Key, Company company, bool enabled)
         {
@@ -99,14 +99,11 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             var idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
             // This label is passed to SendAsync alongside the request. It carries the company id
             // and the requested state.
-            string method = $"Update TORBETOR Feature Company Id: {company.Id} Status: {enabled}";
+            string logMessageHint = $"Update TORBETOR Feature Company Id: {company.Id} Status: {enabled}";
             // The body is an anonymous object with a single Enabled flag.
             var body = new { Enabled = enabled };
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
-            // "method:" names SendAsync's HTTP-method parameter, while the local string method
-            // goes positionally as the fourth argument, the label. Renaming either can silently
-            // swap what is passed.
-            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, method, idempotency_Key);
+            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, logMessageHint, idempotency_Key);
         }
         public async Task<ApiResult<string>> UpdateExpiresCB(Guid X_Idempotency_Key, Company company)
         {
@@ -118,7 +115,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 $"/product-subscriptions/" +
                 $"{productSubscription.ProductSubscriptionId}";
             (string, string) idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Update Product Subscription Expire date: {company.SiteCode}" +
+            string logMessageHint = $"Update Product Subscription Expire date: {company.SiteCode}" +
                 $" Expires: {productSubscription.Expires}";
             // The endpoint is sent a one-element list, so the body serialises as a JSON array, not
             // a single object.
@@ -128,7 +125,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 Expires = productSubscription.Expires ?? DateTime.Now.AddDays(30)
             } }; 
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
-            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, method, idempotency_Key);
+            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, logMessageHint, idempotency_Key);
         }
         public async Task<ApiResult<string>> UpdateExpiresORG(Guid X_Idempotency_Key, Company company)
         {
@@ -138,7 +135,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
                 $"/product-subscriptions/" +
                 $"{productSubscription.ProductSubscriptionId}";
             (string, string) idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Update Product Subscription Expire date: {company.SiteCode}" +
+            string logMessageHint = $"Update Product Subscription Expire date: {company.SiteCode}" +
                 $" Expires: {productSubscription.Expires}";
             List<ProductLicenceOrg> body = new List<ProductLicenceOrg> { new ProductLicenceOrg {
                 ProductCode = productSubscription.ProductCode ?? "",
@@ -147,7 +144,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             } };
 
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
-            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, method, idempotency_Key);
+            return await SendAsync<string>(method: HttpMethod.Put, url: url, body: body, logMessageHint, idempotency_Key);
         }
         public async Task<ApiResult<AccountOwnerByEmailResult>> GetAccountOwnerByEmail(string emailAddress)
         {
@@ -172,11 +169,11 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             string path = $"/organisation/v1/businesses/" + businessUpdate.BusinessId + 
                 $"/addresses/" + address.ExternalId;
             (string, string) idempotency_Key = ("X-Idempotency-Key", X_Idempotency_Key.ToString());
-            string method = $"Update Business Address Company Id: {businessUpdate.CompanyId}";
+            string logMessageHint = $"Update Business Address Company Id: {businessUpdate.CompanyId}";
             var body = address;
             string url = $"{ServiceSettings.APIDomainUrl}{path}";
             HttpMethod patch = new HttpMethod("PATCH");
-            return await SendAsync<string>(patch, url, body, method, idempotency_Key);
+            return await SendAsync<string>(patch, url, body, logMessageHint, idempotency_Key);
         }
 
         #endregion

@@ -117,8 +117,7 @@ namespace TORBETOR.SDK.Kernel.Repo.Services
             var result = await SendAsync<string>(System.Net.Http.HttpMethod.Put, url, employee, logMessageHint, headers);
             // The response body is dropped, so a caller can rely only on the success and status
             // fields.
-            var newResult = new ApiResult<Guid>(result.Success, result.Message, result.StatusCode, result.FatalError);
-            return newResult;
+            return new ApiResult<Guid>(result.Success, result.Message, result.StatusCode, result.FatalError);
         }
 
 
